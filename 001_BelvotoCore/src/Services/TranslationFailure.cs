@@ -1,0 +1,14 @@
+using Belvoto.Core.Models;
+
+namespace Belvoto.Core.Services;
+
+public enum TranslationFailure
+{
+    /// <summary>
+    /// Reasons a translation can fail.
+    /// </summary>
+    NotDownloaded,
+    UnsupportedPair,
+    TimedOut,
+    Failed
+}

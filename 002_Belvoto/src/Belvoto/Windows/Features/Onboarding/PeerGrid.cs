@@ -1,0 +1,14 @@
+namespace Belvoto.Windows.Features.Onboarding;
+
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+
+/// <summary>A decorative panel with the framework's matching automation peer attached.</summary>
+internal sealed class PeerGrid : Grid
+{
+    /// <summary>
+    /// Without this override a Grid exposes no peer, and accessibility tools cannot reach the
+    /// panel.
+    /// </summary>
+    protected override AutomationPeer OnCreateAutomationPeer() => new FrameworkElementAutomationPeer(this);
+}
