@@ -328,7 +328,7 @@ public sealed partial class CaptureCoordinator(
             analytics?.Capture(new AnalyticsEvent.FeatureUsed(AnalyticsEvent.Feature.WindowMode));
         }
 
-        pill?.ShowStatus(_isWindowMode ? PillStatus.Window : PillStatus.Select, PointerMonitor());
+        pill?.ShowStatus(_isWindowMode ? new PillStatus.PickingWindow() : new PillStatus.Selecting(), PointerMonitor());
         foreach (var overlay in _overlays)
         {
             overlay.SetWindowMode(_isWindowMode);
@@ -678,7 +678,7 @@ public sealed partial class CaptureCoordinator(
             {
                 RecordTranslation(AnalyticsEvent.Outcome.NoText, null, 0, _settings.TargetLanguage);
                 // The flag is cleared before the transition so that Transition picks the
-                // NotRunning phase and the pill is hidden rather than showing Translated.
+                // None phase and the pill is hidden rather than showing Translated.
                 _hasTranslations = false;
                 Transition(CaptureState.ShowingResult);
                 if (LastSelection is { } found)
@@ -863,7 +863,7 @@ public sealed partial class CaptureCoordinator(
         overlay?.ShowResult(_result);
     }
 
-    private IReadOnlyList<StyledBlock> StyledBlocks(IReadOnlyList<TranslatedBlock> translated)
+    private IReadOnlyList<StyledBlock?> StyledBlocks(IReadOnlyList<TranslatedBlock> translated)
     {
         // A count mismatch means the rectangles belong to other blocks, so nothing is drawn rather
         // than pairing text with the wrong box.
@@ -971,8 +971,8 @@ public sealed partial class CaptureCoordinator(
         host?.HideWorkingIndicator();
         _result?.ShowTranslations(StyledBlocks(translated));
         // No blocks is counted as NoText, some translated as Translated, and blocks that are all
-        // untranslated as SameLanguage.
-        RecordTranslation(translated.Count == 0 ? AnalyticsEvent.Outcome.NoText : ok ? AnalyticsEvent.Outcome.Translated : AnalyticsEvent.Outcome.SameLanguage, mainSource, translated.Count, target);
+        // untranslated as NothingToTranslate.
+        RecordTranslation(translated.Count == 0 ? AnalyticsEvent.Outcome.NoText : ok ? AnalyticsEvent.Outcome.Translated : AnalyticsEvent.Outcome.NothingToTranslate, mainSource, translated.Count, target);
         if (translated.Count > 0 && !ok)
         {
             (_panel ?? OpenPanel()).ShowMessage(NothingToTranslateTitle, $"The selected text is already in {TranslationPlanner.DisplayName(target)}.");
@@ -1187,7 +1187,7 @@ public sealed partial class CaptureCoordinator(
     /// </summary>
     private TranslationPanelViewModel OpenPanel(SelectionResult? selection = null)
     {
-        selection ??= LastSelection;
+        selection ??= LastSelection!;
         TranslationPanelViewModel? panel = null;
         panel = new TranslationPanelViewModel(selection, ReadingProgress, () =>
         {
@@ -1244,12 +1244,12 @@ public sealed partial class CaptureCoordinator(
     {
         log.Info("coordinator", "state " + State.LogName + " → " + next.LogName);
         State = next;
-        // Capturing and Recognizing both show as Reading; ShowingResult counts as Showing only
-        // when some block was translated, otherwise the overlays go to NotRunning.
+        // Capturing and Recognizing both show as Reading; ShowingResult counts as Done only
+        // when some block was translated, otherwise the overlays go to None.
         var phase = next == CaptureState.Capturing || next == CaptureState.Recognizing ? SelectionViewModel.RunPhase.Reading
             : next == CaptureState.Translating ? SelectionViewModel.RunPhase.Translating
-            : next == CaptureState.ShowingResult && _hasTranslations ? SelectionViewModel.RunPhase.Showing
-            : SelectionViewModel.RunPhase.NotRunning;
+            : next == CaptureState.ShowingResult && _hasTranslations ? SelectionViewModel.RunPhase.Done
+            : SelectionViewModel.RunPhase.None;
         foreach (var overlay in _overlays)
         {
             overlay.SetRunPhase(phase);
@@ -1279,13 +1279,13 @@ public sealed partial class CaptureCoordinator(
         }
         else if (state == CaptureState.Selecting)
         {
-            pill.ShowStatus(_isWindowMode ? PillStatus.Window : PillStatus.Select, PointerMonitor());
+            pill.ShowStatus(_isWindowMode ? new PillStatus.PickingWindow() : new PillStatus.Selecting(), PointerMonitor());
         }
         else if (state == CaptureState.ShowingResult)
         {
             if (_hasTranslations)
             {
-                pill.ShowStatus(PillStatus.Translated, device);
+                pill.ShowStatus(new PillStatus.Done(), device);
             }
             else
             {

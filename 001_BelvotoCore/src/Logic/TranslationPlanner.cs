@@ -169,7 +169,7 @@ public static class TranslationPlanner
     /// lists the batches that returned nothing. The texts in them stay as they were. A translation that came back
     /// unchanged from what went in counts as failed: it is a translation that wasn't.
     /// </summary>
-    public static IReadOnlyList<(string Text, bool Changed)> Merge(IReadOnlyList<string> originals,
+    public static IReadOnlyList<(string Text, bool WasTranslated)> Merge(IReadOnlyList<string> originals,
         Plan plan, IReadOnlyList<IReadOnlyList<string>> translations,
         IReadOnlySet<int>? failedBatches = null)
     {

@@ -52,7 +52,7 @@ public sealed record AppSettings
     public double DimOpacity { get; init; } = 0.22;
 
     /// <summary>Which keys close the result panel.</summary>
-    public DismissBehavior DismissBehavior { get; init; } = DismissBehavior.Escape;
+    public DismissBehavior DismissBehavior { get; init; } = DismissBehavior.EscOnly;
 
     /// <summary>Whether the first-launch window has been completed.</summary>
     public bool HasCompletedOnboarding { get; init; } = false;

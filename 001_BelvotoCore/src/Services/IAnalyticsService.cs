@@ -8,7 +8,7 @@ public interface IAnalyticsService
     /// <summary>
     /// Exceptions are reported as a property map, not the exception object.
     /// </summary>
-    void CaptureException(System.Collections.Generic.IReadOnlyDictionary<string, object> exceptionProperties);
+    void CaptureException(System.Collections.Generic.IReadOnlyDictionary<string, object?> exceptionProperties);
     void SetEnabled(bool enabled);
     /// <summary>
     /// Reports whether events are currently being sent.

@@ -10,5 +10,5 @@ public interface IHotkeyService
     /// </summary>
     event Action<ShortcutAction>? Pressed;
 
-    HotkeyRegistration Register(ShortcutAction action, Shortcut shortcut);
+    HotkeyRegistration Register(ShortcutAction action, Shortcut? shortcut);
 }

@@ -7,5 +7,5 @@ public interface ILanguageDetector
     /// <summary>
     /// Returns a guess for the text, not a certain answer.
     /// </summary>
-    LanguageGuess Identify(string text);
+    LanguageGuess? Identify(string text);
 }

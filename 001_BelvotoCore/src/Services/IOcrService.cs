@@ -10,6 +10,6 @@ public interface IOcrService
     /// <summary>
     /// Lines come back as a read-only list; the call can be cancelled.
     /// </summary>
-    Task<IReadOnlyList<TextLine>> RecognizeAsync(StillImage image, CancellationToken cancellationToken);
+    Task<IReadOnlyList<TextLine>> RecognizeAsync(StillImage image, CancellationToken cancellationToken = default);
     Task PrewarmAsync();
 }

@@ -9,9 +9,9 @@ public interface ITranslationEngine
     /// <summary>
     /// Translates a batch together for one language pair, cancellable.
     /// </summary>
-    Task<IReadOnlyList<string>> TranslateAsync(IReadOnlyList<string> texts, string source, string target, CancellationToken cancellationToken);
+    Task<IReadOnlyList<string>> TranslateAsync(IReadOnlyList<string> texts, string source, string target, CancellationToken cancellationToken = default);
     /// <summary>
     /// Prepares the engine for a pair ahead of use.
     /// </summary>
-    Task PrewarmAsync(string source, string target);
+    Task PrewarmAsync(string? source, string target);
 }

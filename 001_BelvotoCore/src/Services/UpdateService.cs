@@ -26,12 +26,12 @@ public sealed class UpdateService
 {
     private readonly HttpClient http;
     private readonly IAppLog log;
-    private readonly string feedUrl;
-    private readonly string publicKeyPem;
+    private readonly string? feedUrl;
+    private readonly string? publicKeyPem;
     private readonly string currentVersion;
 
-    public UpdateService(HttpClient http, IAppLog log, string feedUrl,
-        string publicKeyPem, string currentVersion)
+    public UpdateService(HttpClient http, IAppLog log, string? feedUrl,
+        string? publicKeyPem, string currentVersion)
     {
         this.http = http;
         this.log = log;
@@ -62,7 +62,7 @@ public sealed class UpdateService
             // Verify returns either a release or a problem text; a null release means the problem
             // is set, which the null-forgiving use below relies on.
             var (release, problem) = UpdateFeed.Verify(
-                await http.GetStringAsync(feedUrl, cancellationToken), publicKeyPem);
+                await http.GetStringAsync(feedUrl, cancellationToken), publicKeyPem!);
 
             if (release is null)
             {

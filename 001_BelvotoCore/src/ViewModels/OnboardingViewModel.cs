@@ -63,8 +63,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         FromOptions = LanguageMenu.TargetOptions(packs.SupportedLanguages());
         // A resumed tour picks up the language Belvoto translates from for
         // this user, which is not always their interface language.
-        From = FromOptions.Any(o => TranslationPlanner.IsSameLanguage(o.Language, settings.PreferredSourceLanguage))
-            ? settings.PreferredSourceLanguage
+        From = settings.PreferredSourceLanguage is { } preferred && FromOptions.Any(o => TranslationPlanner.IsSameLanguage(o.Language, preferred))
+            ? preferred
             : FromOptions.FirstOrDefault()?.Language ?? "de";
         Into = settings.TargetLanguage;
         RefreshIntoOptions();

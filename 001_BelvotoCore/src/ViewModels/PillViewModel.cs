@@ -149,7 +149,7 @@ public sealed partial class PillViewModel : ObservableObject
     public bool ShowsSpinner => Status is PillStatus.Working;
     public bool IsError => Status is PillStatus.Error;
 
-    public void ShowStatus(PillStatus status, string monitor)
+    public void ShowStatus(PillStatus status, string? monitor)
     {
         // Re-announcing must not let an older timer hide this one.
         var token = ++_doneToken;
@@ -196,7 +196,7 @@ public sealed partial class PillViewModel : ObservableObject
 
     public string TargetName => TranslationPlanner.DisplayName(Target);
 
-    public bool OpenHistory(string monitor)
+    public bool OpenHistory(string? monitor)
     {
         // An announcement is already on screen; the key does nothing now.
         if (Content == PillContent.Status)

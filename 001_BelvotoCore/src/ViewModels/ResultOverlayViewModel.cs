@@ -58,7 +58,7 @@ public sealed partial class ResultOverlayViewModel : ObservableObject {
 	}
 
 	/// <summary>Fill in the translated blocks; null entries are skipped.</summary>
-	public void ShowTranslations(IReadOnlyList<StyledBlock> styled) => Blocks = styled
+	public void ShowTranslations(IReadOnlyList<StyledBlock?> styled) => Blocks = styled
 		.Select((s, i) => s is null ? null : new Block(i, s.Rect, s.Background, s.Foreground, s.Text, s.FontSize, s.Alignment, s.IsTruncated, s.IsRightToLeft))
 		.OfType<Block>()
 		.ToList();

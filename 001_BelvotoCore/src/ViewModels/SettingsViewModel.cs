@@ -74,7 +74,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         // The properties are assigned from the loaded settings with _loading set, so their change
         // handlers neither save nor record analytics while the window opens.
         _loading = true;
-        DownloadSource = Settings.PreferredSourceLanguage;
+        DownloadSource = Settings.PreferredSourceLanguage ?? "de";
         TargetLanguage = Settings.TargetLanguage;
         ShowsTranslationPanel = Settings.ShowsTranslationPanel;
         DimOpacity = Settings.DimOpacity;
@@ -96,7 +96,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     public partial IReadOnlyList<LanguageOption> TargetOptions { get; private set; } = Array.Empty<LanguageOption>();
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(LanguagePairTitle))]
-    public partial string? TargetLanguage { get; set; }
+    public partial string TargetLanguage { get; set; }
     /// <summary>
     /// The pair title is recomputed whenever TargetLanguage changes.
     /// </summary>
@@ -343,7 +343,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         _registrar.Apply(Settings);
     }
 
-    partial void OnTargetLanguageChanged(string? value)
+    partial void OnTargetLanguageChanged(string value)
     {
         if (_loading) return;
         Update(s => s with { TargetLanguage = value });

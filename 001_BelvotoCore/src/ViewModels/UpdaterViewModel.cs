@@ -278,6 +278,48 @@ public sealed partial class UpdaterViewModel : ObservableObject, IUpdates
         Fail(message);
         ShowRequested?.Invoke();
     }
+    /// <summary>
+    /// Downloads the release on offer into the installer's folder, checked against the signed
+    /// SHA-256, then hands it to the installer, which relaunches into it. Cancelling the download
+    /// goes back to the offer.
+    /// </summary>
+    private async Task InstallAsync()
+    {
+        if (_release is not { } release)
+        {
+            return;
+        }
+        if (_installer.CannotInstallReason() is { } reason)
+        {
+            Fail(reason);
+            return;
+        }
+        _download = new CancellationTokenSource();
+        SetProgress(0);
+        State = Phase.Downloading;
+        try
+        {
+            var zip = await _service.DownloadAsync(release, _installer.DownloadFolder, new Progress<double>(SetProgress), _download.Token);
+            State = Phase.Installing;
+            await _installer.PrepareAsync(zip, release.Version, _download.Token);
+            _installer.InstallAndRelaunch();
+        }
+        catch (OperationCanceledException)
+        {
+            _log.Info("update", $"{release.Version}: download cancelled");
+            State = Phase.Available;
+        }
+        catch (Exception ex)
+        {
+            _log.Error("update", $"{release.Version}: the update could not be installed", ex);
+            Fail("The update could not be downloaded and installed, so nothing was changed. Try again later.");
+        }
+        finally
+        {
+            _download.Dispose();
+            _download = null;
+        }
+    }
     private void Close()
     {
         CloseRequested?.Invoke();
