@@ -1,0 +1,75 @@
+//------------------------------------------------------------------------------
+// Written by hand in the shape of Microsoft.Windows.CsWin32 0.3.371 output, because the
+// generator package is not available to this build. It holds only the types and members that
+// the generated files and the app reference; add members here as callers need them.
+//------------------------------------------------------------------------------
+#pragma warning disable 1591
+#pragma warning disable CS0649 // Fields written only by native code.
+
+#nullable enable
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>A handle to an icon.</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal unsafe readonly partial struct HICON
+    {
+        internal readonly void* Value;
+
+        internal HICON(global::System.IntPtr value) => this.Value = (void*)value;
+
+        public static explicit operator HICON(global::System.IntPtr value) => new HICON(value);
+    }
+}
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>A handle to a menu.</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal unsafe readonly partial struct HMENU
+    {
+        internal readonly void* Value;
+
+        internal HMENU(global::System.IntPtr value) => this.Value = (void*)value;
+
+        public static explicit operator HMENU(global::System.IntPtr value) => new HMENU(value);
+    }
+}
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>Flags that control the appearance and behavior of a menu item (<c>MF_*</c>).</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    [global::System.Flags]
+    internal enum MENU_ITEM_FLAGS : uint
+    {
+    }
+
+    /// <summary>The system metric or configuration setting to retrieve with <c>GetSystemMetrics</c> (<c>SM_*</c>).</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal enum SYSTEM_METRICS_INDEX : int
+    {
+    }
+
+    /// <summary>The zero-based offset of the value to get or set with <c>GetWindowLongPtr</c> / <c>SetWindowLongPtr</c>.</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal enum WINDOW_LONG_PTR_INDEX : int
+    {
+        /// <summary>The extended window styles.</summary>
+        GWL_EXSTYLE = -20,
+    }
+}
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>Extra parameters for <c>TrackPopupMenuEx</c>: an area of the screen the menu should not overlap.</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal partial struct TPMPARAMS
+    {
+        /// <summary>The size of the structure, in bytes.</summary>
+        internal uint cbSize;
+
+        /// <summary>The rectangle to exclude, in screen coordinates.</summary>
+        internal global::Windows.Win32.Foundation.RECT rcExclude;
+    }
+}
