@@ -98,8 +98,8 @@ public partial class App : Application
         // The listener runs off the UI thread, so each request is marshalled through the
         // dispatcher. The null checks cover a request that arrives after the container is gone.
         _instance.Listen(
-            onShowSettings: () => Dispatcher.BeginInvoke(new Action(() => _container?.Navigator.ShowSettings())),
-            onQuit: () => Dispatcher.BeginInvoke(new Action(() => _container?.Navigator.Quit())),
+            showSettings: () => Dispatcher.BeginInvoke(new Action(() => _container?.Navigator.ShowSettings())),
+            quit: () => Dispatcher.BeginInvoke(new Action(() => _container?.Navigator.Quit())),
             log: _log);
         _log.Info("app", "ready");
     }
@@ -231,7 +231,7 @@ internal sealed class AppContainer : IDisposable
         History = new InMemoryTranslationHistory();
         Pill = new PillViewModel(History, SettingsStore, LanguagePacks, Analytics);
         PillWindow = new PillWindow(Pill, Monitors, log);
-        LoginItems = new LiveLoginItemService(log, ProcessPath: Environment.ProcessPath ?? "");
+        LoginItems = new LiveLoginItemService(log, exePath: Environment.ProcessPath ?? "");
         Coordinator = new CaptureCoordinator(Hotkeys, log, Presenter, Monitors, WindowList,
             SettingsStore, Capture, Ocr, Translator, Detector, LanguagePacks,
             new WpfTextMeasurer(), new WpfClipboardService(log),
@@ -334,7 +334,7 @@ internal sealed class AppContainer : IDisposable
             switch (Updates.State)
             {
                 // A package waiting to be launched, or one whose launch failed, is kept.
-                case UpdaterViewModel.Phase.Available or UpdaterViewModel.Phase.LaunchFailed: break;
+                case UpdaterViewModel.Phase.Available or UpdaterViewModel.Phase.Failed: break;
                 default:
                     // Downloaded packages are cleared before checking, except in the two phases
                     // that still need them.
@@ -429,8 +429,8 @@ internal sealed class AppContainer : IDisposable
         }
         OnboardingWindow? window = null;
         var vm = new OnboardingViewModel(SettingsStore,
-            Registrar.Working(ShortcutAction.ShowOverlay)?.ToString(),
-            Registrar.Working(ShortcutAction.RecentTranslations)?.ToString(),
+            Registrar.Working(ShortcutAction.TranslateRegion)?.ToString(),
+            Registrar.Working(ShortcutAction.TranslateWindow)?.ToString(),
             LanguagePacks, LoginItems, () => window?.CloseByAction(), Analytics, fromStart);
         window = new OnboardingWindow(vm, Log);
         // The welcome window hears of each finished translation for as long as it is open.

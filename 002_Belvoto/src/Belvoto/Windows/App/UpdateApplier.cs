@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using Belvoto.Core.Services;
 using Belvoto.Windows.Services;
 

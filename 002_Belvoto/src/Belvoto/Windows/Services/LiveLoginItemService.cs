@@ -65,7 +65,7 @@ internal sealed class LiveLoginItemService(IAppLog log, string exePath) : ILogin
             // the item is disabled. Anything else is treated as enabled, so
             // an unfamiliar value can under-report disabled, never enabled.
             return flags is { Length: > 0 } && (flags[0] & 1) == 1
-                ? LoginItemStatus.DisabledBySystem
+                ? LoginItemStatus.TurnedOffBySystem
                 : LoginItemStatus.Enabled;
         }
     }
@@ -86,7 +86,7 @@ internal sealed class LiveLoginItemService(IAppLog log, string exePath) : ILogin
                 run.DeleteValue(ValueName, throwOnMissingValue: false);
             }
             // Reading Status back logs what the OS will now report. That includes
-            // DisabledBySystem, since writing the Run value leaves StartupApproved untouched.
+            // TurnedOffBySystem, since writing the Run value leaves StartupApproved untouched.
             log.Info("login", $"open at sign-in {(enabled ? "on" : "off")}: {Status}");
         }
         catch (Exception error)

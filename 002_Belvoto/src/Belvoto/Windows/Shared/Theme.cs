@@ -41,7 +41,7 @@ internal static class Theme
     /// Frozen brushes are immutable and can be shared across elements and threads. Opacity is fixed
     /// into each brush, so each opacity needs its own brush.
     /// </summary>
-    public static SolidColorBrush Brush(Color c, double opacity = 1)
+    public static SolidColorBrush Brush(this Color c, double opacity = 1)
     {
         var brush = new SolidColorBrush(c) { Opacity = opacity };
         brush.Freeze();

@@ -13,6 +13,8 @@ using Belvoto.Windows.Shared;
 
 namespace Belvoto.Windows.Features.Onboarding;
 
+using Run = System.Windows.Documents.Run;
+
 /// First-run window.
 internal sealed class OnboardingWindow : Window
 {
@@ -128,7 +130,7 @@ internal sealed class OnboardingWindow : Window
         FrameworkElement page = _vm.CurrentPage switch
         {
             OnboardingViewModel.Page.Welcome => WelcomePage(),
-            OnboardingViewModel.Page.Languages => LanguagePage(),
+            OnboardingViewModel.Page.Language => LanguagePage(),
             OnboardingViewModel.Page.TryIt => TryItPage(),
             _ => DonePage(),
         };
@@ -417,7 +419,7 @@ internal sealed class OnboardingWindow : Window
         };
         // Across the loop it moves from -90 to 400. The fill clips it, so it shows only over the
         // filled part of the bar.
-        sweep.X(gleam, keys: new (double, double)[] { (0, -90), (100, 400) });
+        sweep.X(gleam, null, (0, -90), (100, 400));
         fill.Child = new Canvas { Children = { gleam } };
         // The height matches the 8-high track. The Canvas gives the rectangle no height of its
         // own.
@@ -477,7 +479,7 @@ internal sealed class OnboardingWindow : Window
 
         _refresh.Add(() =>
         {
-            var loading = _vm.DownloadState == OnboardingViewModel.DownloadPhase.Loading;
+            var loading = _vm.DownloadState == OnboardingViewModel.DownloadPhase.Downloading;
             pairName.Text = _vm.PairTitle;
             status.Text = _vm.DownloadStatusText;
             // Ready is the one state drawn in mint and semibold with the tick. Every other state

@@ -1,4 +1,8 @@
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using Belvoto.Core.Logic;
 using Belvoto.Core.Models;
 using Belvoto.Core.Services;

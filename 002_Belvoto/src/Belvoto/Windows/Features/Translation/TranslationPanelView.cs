@@ -11,6 +11,8 @@ using Belvoto.Core.Models;
 using Belvoto.Core.ViewModels;
 using Belvoto.Windows.Shared;
 using Brush = System.Windows.Media.Brush;
+using Geometry = System.Windows.Media.Geometry;
+using TextBlock = System.Windows.Controls.TextBlock;
 using Brushes = System.Windows.Media.Brushes;
 using Panel = System.Windows.Controls.Panel;
 using Point = System.Windows.Point;
