@@ -177,3 +177,17 @@ namespace Windows.Win32
         protected override bool ReleaseHandle() => global::Windows.Win32.PInvoke.UnhookWinEvent((global::Windows.Win32.UI.Accessibility.HWINEVENTHOOK)this.handle);
     }
 }
+
+namespace Windows.Win32
+{
+    /// <content>
+    /// Contains constants.
+    /// </content>
+    internal static unsafe partial class PInvoke
+    {
+        internal const uint WM_DISPLAYCHANGE = 0x007E;
+        internal const uint WM_DPICHANGED = 0x02E0;
+        internal const uint MONITORINFOF_PRIMARY = 0x00000001;
+        internal const uint BI_RGB = 0U;
+    }
+}

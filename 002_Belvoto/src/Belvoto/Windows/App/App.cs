@@ -215,7 +215,7 @@ internal sealed class AppContainer : IDisposable
         WindowList = new LiveWindowListService(log);
         Foreground = new Features.Run.ForegroundMemory(log);
         Presenter = new RunWindowPresenter(Monitors, log, Foreground);
-        Capture = new LiveScreenCaptureService(log);
+        Capture = new LiveScreenCaptureService(log, saveCaptures ? Path.Combine(paths.Root, "captures") : null);
         Ocr = new LiveOcrService(log);
         // A 10-minute timeout leaves room for large model downloads over this shared client.
         Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };

@@ -73,3 +73,14 @@ namespace Windows.Win32.UI.WindowsAndMessaging
         internal global::Windows.Win32.Foundation.RECT rcExclude;
     }
 }
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>The system-wide parameter to retrieve or set with <c>SystemParametersInfo</c> (<c>SPI_*</c>); also the <c>wParam</c> of <c>WM_SETTINGCHANGE</c>.</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    internal enum SYSTEM_PARAMETERS_INFO_ACTION : uint
+    {
+        /// <summary>Sets the size of the work area: the portion of the screen not obscured by the taskbar or by application desktop toolbars.</summary>
+        SPI_SETWORKAREA = 47,
+    }
+}
