@@ -73,3 +73,27 @@ namespace Windows.Win32.UI.WindowsAndMessaging
         internal global::Windows.Win32.Foundation.RECT rcExclude;
     }
 }
+
+namespace Windows.Win32.UI.WindowsAndMessaging
+{
+    /// <summary>Extended window styles (<c>WS_EX_*</c>).</summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
+    [global::System.Flags]
+    internal enum WINDOW_EX_STYLE : uint
+    {
+        /// <summary>A tool window: kept out of the taskbar and Alt+Tab.</summary>
+        WS_EX_TOOLWINDOW = 0x00000080,
+    }
+}
+
+namespace Windows.Win32
+{
+    /// <content>
+    /// Contains constants.
+    /// </content>
+    internal static unsafe partial class PInvoke
+    {
+        /// <summary>Places the window above all non-topmost windows (for <c>SetWindowPos</c>).</summary>
+        internal static readonly global::Windows.Win32.Foundation.HWND HWND_TOPMOST = (global::Windows.Win32.Foundation.HWND)new global::System.IntPtr(-1);
+    }
+}
