@@ -44,8 +44,8 @@ public partial class App : Application
         _log.Info("app", $"Belvoto {typeof(App).Assembly.GetName().Version} starting; " +
             $"{Environment.OSVersion.VersionString}, {Environment.ProcessorCount} CPUs, data folder {paths.Root}, " +
             $"args [{string.Join(' ', e.Args)}]");
-        // The self-test and the quit request return before the single-instance lock is taken, so
-        // both run even while another copy is open.
+        // The self-test, the quit request and the update's apply mode return before the
+        // single-instance lock is taken, so all three run even while another copy is open.
         if (e.Args.Contains("--selftest"))
         {
             RunSelfTest(paths, e.Args);
@@ -54,6 +54,13 @@ public partial class App : Application
         if (e.Args.Contains("--quit"))
         {
             Shutdown(QuitRunningBelvoto(_log));
+            return;
+        }
+        // The unzipped update, started by LiveUpdateInstaller with the installed folder and the
+        // id of the copy to wait for, replaces that folder and starts the new version from it.
+        if (e.Args is [LiveUpdateInstaller.ApplyUpdateFlag, .. var applyArgs])
+        {
+            Shutdown(UpdateApplier.Run(applyArgs));
             return;
         }
         // Signing out or restarting counts as quitting.

@@ -1,7 +1,9 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Belvoto.Core.Logic;
+using Belvoto.Core.Models;
 using Belvoto.Core.ViewModels;
 using Belvoto.Windows.Shared;
 using Microsoft.Win32;
@@ -34,10 +36,13 @@ public partial class SettingsWindow : Window
         // again.
         Closed += (_, _) =>
         {
+            // A row still recording gives its shortcuts back to the registrar.
+            foreach (var row in viewModel.Shortcuts) row.StopRecording();
             viewModel.PropertyChanged -= OnChanged;
             viewModel.Dispose();
         };
         UpdateNoteRow();
+        ShowLaunchAtLogin();
     }
 
     private void OnChanged(object? sender, PropertyChangedEventArgs e)
@@ -46,6 +51,52 @@ public partial class SettingsWindow : Window
         {
             UpdateNoteRow();
         }
+        if (e.PropertyName == nameof(SettingsViewModel.LaunchAtLogin))
+        {
+            ShowLaunchAtLogin();
+        }
+    }
+
+    /// <summary>Sets the box from the view model's state, without that write reaching
+    /// <see cref="OnLaunchAtLogin"/>. While that handler runs it writes the state back itself.</summary>
+    private void ShowLaunchAtLogin()
+    {
+        if (_settingLogin)
+        {
+            return;
+        }
+        _settingLogin = true;
+        try
+        {
+            LaunchAtLogin.IsChecked = _viewModel.LaunchAtLogin;
+        }
+        finally
+        {
+            _settingLogin = false;
+        }
+    }
+
+    /// <summary>
+    /// While a shortcut row records, every key press goes to that row instead of the window's
+    /// controls. Alt combinations arrive as system keys, and Keyboard.Modifiers leaves out the
+    /// Windows key, so its state is read separately.
+    /// </summary>
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        var row = _viewModel.Shortcuts.FirstOrDefault(r => r.IsRecording);
+        if (row is null)
+        {
+            return;
+        }
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        var held = Keyboard.Modifiers;
+        var modifiers = ShortcutModifiers.None;
+        if (held.HasFlag(ModifierKeys.Alt)) modifiers |= ShortcutModifiers.Alt;
+        if (held.HasFlag(ModifierKeys.Control)) modifiers |= ShortcutModifiers.Control;
+        if (held.HasFlag(ModifierKeys.Shift)) modifiers |= ShortcutModifiers.Shift;
+        if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) modifiers |= ShortcutModifiers.Win;
+        row.KeyPressed(modifiers, KeyInterop.VirtualKeyFromKey(key));
+        e.Handled = true;
     }
 
     private void UpdateNoteRow() => NoteRow.Visibility = _viewModel.LoginItemNote is null

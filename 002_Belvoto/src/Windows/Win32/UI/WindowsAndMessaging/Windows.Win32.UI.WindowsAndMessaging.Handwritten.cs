@@ -43,12 +43,25 @@ namespace Windows.Win32.UI.WindowsAndMessaging
     [global::System.Flags]
     internal enum MENU_ITEM_FLAGS : uint
     {
+        /// <summary>The item is a text string.</summary>
+        MF_STRING = 0,
+
+        /// <summary>The item is disabled and grayed so that it cannot be selected.</summary>
+        MF_GRAYED = 1,
+
+        /// <summary>The item is a horizontal dividing line.</summary>
+        MF_SEPARATOR = 2048,
     }
 
     /// <summary>The system metric or configuration setting to retrieve with <c>GetSystemMetrics</c> (<c>SM_*</c>).</summary>
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
     internal enum SYSTEM_METRICS_INDEX : int
     {
+        /// <summary>The recommended width of a small icon, in pixels.</summary>
+        SM_CXSMICON = 49,
+
+        /// <summary>The recommended height of a small icon, in pixels.</summary>
+        SM_CYSMICON = 50,
     }
 
     /// <summary>The zero-based offset of the value to get or set with <c>GetWindowLongPtr</c> / <c>SetWindowLongPtr</c>.</summary>
@@ -71,5 +84,23 @@ namespace Windows.Win32.UI.WindowsAndMessaging
 
         /// <summary>The rectangle to exclude, in screen coordinates.</summary>
         internal global::Windows.Win32.Foundation.RECT rcExclude;
+    }
+}
+
+namespace Windows.Win32
+{
+    /// <content>
+    /// Contains constants.
+    /// </content>
+    internal static unsafe partial class PInvoke
+    {
+        /// <summary>The first message number free for an application's private use.</summary>
+        internal const uint WM_APP = 0x8000;
+
+        /// <summary>The user can choose menu items with the right mouse button as well as the left.</summary>
+        internal const uint TPM_RIGHTBUTTON = 0x0002;
+
+        /// <summary><c>TrackPopupMenuEx</c> returns the chosen item's identifier instead of sending <c>WM_COMMAND</c>.</summary>
+        internal const uint TPM_RETURNCMD = 0x0100;
     }
 }
