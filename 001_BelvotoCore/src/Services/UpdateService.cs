@@ -114,18 +114,20 @@ public sealed class UpdateService
             throw;
         }
 
-        // The hash cannot be checked while the file is still being written.
+        // The hash cannot be checked while the file is still being written, and the file is
+        // closed again before a mismatch deletes it: Windows refuses to delete an open file.
+        string hash;
         await using (var stream = File.OpenRead(path))
         {
-            var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken));
-            // Both sides are lowercased, so the feed may give the checksum in either case.
-            if (hash != release.Sha256.ToLowerInvariant())
-            {
-                File.Delete(path);
-                log.Error("update", $"{release.Version}: SHA-256 {hash} is not the feed's {release.Sha256}; " +
-                    "download deleted");
-                throw new InvalidDataException("The downloaded update is not the release the feed names");
-            }
+            hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken));
+        }
+        // Both sides are lowercased, so the feed may give the checksum in either case.
+        if (hash != release.Sha256.ToLowerInvariant())
+        {
+            File.Delete(path);
+            log.Error("update", $"{release.Version}: SHA-256 {hash} is not the feed's {release.Sha256}; " +
+                "download deleted");
+            throw new InvalidDataException("The downloaded update is not the release the feed names");
         }
 
         // Integer division: a release under one megabyte logs as 0 MB.

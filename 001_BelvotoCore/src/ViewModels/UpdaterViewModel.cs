@@ -304,8 +304,10 @@ public sealed partial class UpdaterViewModel : ObservableObject, IUpdates
             await _installer.PrepareAsync(zip, release.Version, _download.Token);
             _installer.InstallAndRelaunch();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_download.IsCancellationRequested)
         {
+            // Only the user's Cancel returns to the offer; HttpClient's own timeout also
+            // throws a cancellation, and that is a failure.
             _log.Info("update", $"{release.Version}: download cancelled");
             State = Phase.Available;
         }
