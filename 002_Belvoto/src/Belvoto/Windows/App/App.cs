@@ -44,6 +44,13 @@ public partial class App : Application
         _log.Info("app", $"Belvoto {typeof(App).Assembly.GetName().Version} starting; " +
             $"{Environment.OSVersion.VersionString}, {Environment.ProcessorCount} CPUs, data folder {paths.Root}, " +
             $"args [{string.Join(' ', e.Args)}]");
+        // The translator child that LiveTranslationEngine starts serves its parent, which holds the
+        // single-instance lock, until its input closes, and opens no window.
+        if (e.Args.Contains("--translator"))
+        {
+            Shutdown(TranslatorHost.Run(e.Args, _log));
+            return;
+        }
         // The self-test and the quit request return before the single-instance lock is taken, so
         // both run even while another copy is open.
         if (e.Args.Contains("--selftest"))
