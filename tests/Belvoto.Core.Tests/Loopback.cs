@@ -14,17 +14,23 @@ internal sealed class Loopback : IDisposable
 
     public Loopback()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
+        Url = $"http://127.0.0.1:{FreePort()}/";
         listener.Prefixes.Add(Url);
         listener.Start();
         _ = Task.Run(ServeAsync);
     }
 
     public string Url { get; }
+
+    /// <summary>A port nothing listens on once this returns.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public List<(string Path, string Body)> Requests { get; } = [];
 

@@ -81,7 +81,7 @@ public class ModelDownloadTests
     [Fact]
     public async Task A_host_nothing_listens_on_is_tried_after_every_wait_then_reported_offline()
     {
-        using var h = new Harness($"http://127.0.0.1:{LoopbackHost.FreePort()}/");
+        using var h = new Harness($"http://127.0.0.1:{Loopback.FreePort()}/");
 
         var error = await Assert.ThrowsAsync<ModelDownloadException>(() => h.Packs.DownloadAsync("de", "en"));
 
