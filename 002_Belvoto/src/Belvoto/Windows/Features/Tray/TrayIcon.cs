@@ -62,11 +62,11 @@ internal sealed class TrayIcon : IDisposable
     }
 
     /// <summary>The icon's identity, callback, icon and tooltip, as every call sends them.</summary>
-    private NOTIFYICONDATAW Data()
+    private unsafe NOTIFYICONDATAW Data()
     {
         var data = new NOTIFYICONDATAW
         {
-            cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<NOTIFYICONDATAW>(),
+            cbSize = (uint)sizeof(NOTIFYICONDATAW),
             hWnd = new HWND(_window.Handle),
             uID = IconId,
             uFlags = NOTIFY_ICON_DATA_FLAGS.NIF_MESSAGE | NOTIFY_ICON_DATA_FLAGS.NIF_ICON | NOTIFY_ICON_DATA_FLAGS.NIF_TIP
