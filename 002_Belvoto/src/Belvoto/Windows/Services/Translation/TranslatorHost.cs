@@ -72,21 +72,29 @@ internal sealed unsafe class TranslatorHost
         var utf8 = new UTF8Encoding(false);
         using var input = new StreamReader(Console.OpenStandardInput(), utf8);
         using var output = new StreamWriter(Console.OpenStandardOutput(), utf8) { AutoFlush = true };
-        while (input.ReadLine() is { } line)
+        try
         {
-            TranslatorReply reply;
-            try
+            while (input.ReadLine() is { } line)
             {
-                var request = JsonSerializer.Deserialize<TranslatorRequest>(line) ?? throw new InvalidDataException("empty request");
-                reply = new TranslatorReply(host.Translate(request), null);
+                TranslatorReply reply;
+                try
+                {
+                    var request = JsonSerializer.Deserialize<TranslatorRequest>(line) ?? throw new InvalidDataException("empty request");
+                    reply = new TranslatorReply(host.Translate(request), null);
+                }
+                catch (Exception ex) when (ex is JsonException or InvalidDataException)
+                {
+                    // The error goes back as the answer, so the parent's next request is still in step.
+                    log.Warn("translator", ex.Message);
+                    reply = new TranslatorReply(null, ex.Message);
+                }
+                output.WriteLine(JsonSerializer.Serialize(reply));
             }
-            catch (Exception ex) when (ex is JsonException or InvalidDataException)
-            {
-                // The error goes back as the answer, so the parent's next request is still in step.
-                log.Warn("translator", ex.Message);
-                reply = new TranslatorReply(null, ex.Message);
-            }
-            output.WriteLine(JsonSerializer.Serialize(reply));
+        }
+        catch (IOException ex)
+        {
+            // The parent went away mid-answer: there is no one left to serve.
+            log.Warn("translator", "the pipe to the parent broke: " + ex.Message);
         }
         foreach (var model in host._models.Values) host._unload(model);
         log.Info("translator", "input closed; exiting");
