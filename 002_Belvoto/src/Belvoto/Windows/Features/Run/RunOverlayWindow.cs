@@ -175,6 +175,10 @@ internal sealed class RunOverlayWindow : Window
             WatchResult(null);
             SwapPanel(null);
             SwapBar(null);
+            // A close the run did not ask for (Alt+F4, the window menu) ends the run as Esc does,
+            // or it would stay on without its window and ignore every shortcut. When the run
+            // closes its windows itself it has already let go of this overlay, so nothing happens.
+            _vm.EscapePressed();
         };
         UpdateAll();
         WatchResult(_vm.Result);
