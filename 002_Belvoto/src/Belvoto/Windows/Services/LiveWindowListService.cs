@@ -46,6 +46,13 @@ internal sealed class LiveWindowListService(IAppLog log) : IWindowListService
             var length = PInvoke.GetClassName(hwnd, name);
             var className = new string(name[..Math.Max(length, 0)]);
 
+            // The desktop (Explorer's Progman and WorkerW) is no window to translate, yet as the
+            // largest window of Explorer's process it would win every front-window run over Explorer.
+            if (className is "Progman" or "WorkerW")
+            {
+                continue;
+            }
+
             RECT frame;
             var hr = PInvoke.DwmGetWindowAttribute(hwnd, DWMWINDOWATTRIBUTE.DWMWA_EXTENDED_FRAME_BOUNDS, &frame, (uint)sizeof(RECT));
             if (hr.Failed)
