@@ -27,7 +27,7 @@ internal sealed class WpfTextMeasurer : ITextMeasurer
         var formatted = new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
             _typeface, fontSize, Brushes.Black, _pixelsPerDip)
         {
-            LineHeight = fontSize * Theme.Font.LineSpacing * Theme.OverlayLineSpacing,
+            LineHeight = LineHeight(fontSize),
         };
         // An infinite width asks for the text's natural, unwrapped size.
         if (double.IsFinite(width))
@@ -37,6 +37,10 @@ internal sealed class WpfTextMeasurer : ITextMeasurer
 
         return (formatted.Width, formatted.Height);
     }
+
+    /// <summary>The overlay's leading, in units of the face's own line height: what the measured and
+    /// the drawn text both use, so the text fits the boxes it was fitted to.</summary>
+    public static double LineHeight(double fontSize) => fontSize * Theme.Font.LineSpacing * Theme.OverlayLineSpacing;
 
     /// <summary>The face WPF uses for the overlay font: the first family of the list that is
     /// installed, else WPF's fallback.</summary>

@@ -13,6 +13,7 @@ using Belvoto.Core.Models;
 using Belvoto.Core.Services;
 using Belvoto.Core.ViewModels;
 using Belvoto.Windows.Features.Translation;
+using Belvoto.Windows.Services;
 using Belvoto.Windows.Shared;
 using Windows.Win32;
 using Windows.Win32.Foundation;
@@ -424,9 +425,8 @@ internal sealed class RunOverlayWindow : Window
                 Text = block.Text,
                 FontFamily = Theme.Font,
                 FontSize = block.FontSize,
-                // The overlay's leading, in units of the face's own line height; the measurer the
-                // blocks were fitted with uses the same.
-                LineHeight = block.FontSize * Theme.Font.LineSpacing * Theme.OverlayLineSpacing,
+                // The leading the blocks were fitted with.
+                LineHeight = WpfTextMeasurer.LineHeight(block.FontSize),
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 Foreground = Brush(block.Foreground),
                 TextWrapping = TextWrapping.Wrap,
