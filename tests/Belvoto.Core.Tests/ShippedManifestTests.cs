@@ -28,5 +28,6 @@ public class ShippedManifestTests
         using var http = new HttpClient();
         var packs = new ModelLanguagePacks(new ModelStore(manifest, Path.GetTempPath(), http, new TestLog()));
         Assert.True(packs.IsOffered("de", "fr"));
+        Assert.True(packs.IsOffered("es", "en"));
     }
 }
