@@ -25,7 +25,7 @@ namespace Belvoto.Windows.Features.Translation;
 /// <summary>
 /// Grid that draws a callout outline behind a fixed-width body and places itself on a parent Canvas
 /// through Canvas.SetLeft and Canvas.SetTop. It rebuilds its content whenever the view model's
-/// Content or Action changes.
+/// Content, Action or ShowsCopied changes.
 /// </summary>
 internal sealed class TranslationPanelView : Grid
 {
@@ -116,7 +116,8 @@ internal sealed class TranslationPanelView : Grid
 
     private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(TranslationPanelViewModel.Content) or nameof(TranslationPanelViewModel.Action))
+        if (e.PropertyName is nameof(TranslationPanelViewModel.Content) or nameof(TranslationPanelViewModel.Action)
+            or nameof(TranslationPanelViewModel.ShowsCopied))
         {
             Update();
         }
@@ -126,7 +127,7 @@ internal sealed class TranslationPanelView : Grid
 
     private void Update()
     {
-        _title.Text = _vm.HeaderTitle;
+        _title.Text = _vm.ShowsCopied ? "Copied" : _vm.HeaderTitle;
         _content.Content = _vm.Content switch
         {
             TranslationPanelViewModel.PanelContent.Progress p => ProgressContent(p.Label),
