@@ -25,7 +25,7 @@ namespace Belvoto.Windows.Features.Translation;
 /// <summary>
 /// Grid that draws a callout outline behind a fixed-width body and places itself on a parent Canvas
 /// through Canvas.SetLeft and Canvas.SetTop. It rebuilds its content whenever the view model's
-/// Content, Action or ShowsCopied changes.
+/// Content or Action changes; ShowsCopied changes only the header's title.
 /// </summary>
 internal sealed class TranslationPanelView : Grid
 {
@@ -116,18 +116,24 @@ internal sealed class TranslationPanelView : Grid
 
     private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(TranslationPanelViewModel.Content) or nameof(TranslationPanelViewModel.Action)
-            or nameof(TranslationPanelViewModel.ShowsCopied))
+        if (e.PropertyName is nameof(TranslationPanelViewModel.Content) or nameof(TranslationPanelViewModel.Action))
         {
             Update();
         }
+        else if (e.PropertyName is nameof(TranslationPanelViewModel.ShowsCopied))
+        {
+            // Only the title changes, so the list keeps its scroll position and selection.
+            _title.Text = Title;
+        }
     }
+
+    private string Title => _vm.ShowsCopied ? "Copied" : _vm.HeaderTitle;
 
     // MARK: Layout
 
     private void Update()
     {
-        _title.Text = _vm.ShowsCopied ? "Copied" : _vm.HeaderTitle;
+        _title.Text = Title;
         _content.Content = _vm.Content switch
         {
             TranslationPanelViewModel.PanelContent.Progress p => ProgressContent(p.Label),
