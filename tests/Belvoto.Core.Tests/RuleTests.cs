@@ -33,6 +33,8 @@ public class RuleTests
         Assert.Equal(["de: 0 4 5 6", "fr: 1 7"], plan.Batches.Select(b => $"{b.Source}: {string.Join(' ', b.Indices)}"));
         Assert.Equal([2, 3], plan.KeptIndices);
         Assert.Equal("de", TranslationPlanner.MainSource(plan, Texts, null));
+        // No window language, no sure overall guess and no preferred source: the lines stay as they are.
+        Assert.Equal([0, 1], TranslationPlanner.MakePlan(["Ciao", "Sì"], [null, null], null, "en", null).KeptIndices);
 
         // The fr batch failed; "Ja" came back as it went in.
         var merged = TranslationPlanner.Merge(Texts, plan,
@@ -138,6 +140,7 @@ public class RuleTests
         }
         var image = new StillImage(20, 10, pixels);
         var box = new ImageBox(0, 0, 20, 10);
+        Assert.Equal(((byte)90, (byte)20, (byte)10), image.At(0, 0));
 
         var background = BlockStyler.BackgroundColor(image, box);
         Assert.Equal(RgbColor.FromBytes(10, 20, 90), background);

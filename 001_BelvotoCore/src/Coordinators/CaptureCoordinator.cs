@@ -738,6 +738,8 @@ public sealed partial class CaptureCoordinator(
             }
 
             log.Error("language", "planning the translation failed", ex);
+            _languageBar?.SetWorking(false);
+            _result?.ShowTranslations([]);
             Fail(Message(new TranslationException(TranslationFailure.Failed, ex.Message)), AnalyticsEvent.FailureReason.TranslationFailed);
             return;
         }

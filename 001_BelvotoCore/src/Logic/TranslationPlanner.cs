@@ -120,7 +120,7 @@ public static class TranslationPlanner
 
         // Fallback order for lines that cannot vouch for themselves: the window's dominant foreign
         // language, then the overall guess if at least 0.5 sure, then the app's preference. This
-        // may still be null when all three are missing.
+        // may still be null when all three are missing; such lines then stay as they are.
         var foreign = ForeignLanguage(texts, guesses, target)
             ?? (overall is { Confidence: >= MinimumOverallConfidence } whole ? whole.Language : null) ?? preferredSource;
         var kept = new List<int>();
@@ -142,9 +142,9 @@ public static class TranslationPlanner
             var source = guess is { Confidence: >= MinimumConfidence } && Length(original) >= MinimumConfidentLength
                 ? guess.Language
                 : foreign;
-            if (IsSameLanguage(source, target))
+            if (source is null || IsSameLanguage(source, target))
             {
-                kept.Add(i); // already in the target language
+                kept.Add(i); // already in the target language, or no language to translate from
             }
             else
             {

@@ -71,7 +71,7 @@ public sealed class StillImage {
     /// </exception>
     public (byte B, byte G, byte R) At(int x, int y) {
         int offset = (y * Width + x) * BytesPerPixel;
-        return (Pixels[offset + 2], Pixels[offset + 1], Pixels[offset + 0]);
+        return (Pixels[offset + 0], Pixels[offset + 1], Pixels[offset + 2]);
     }
 
     /// <summary> Crops this image to the specified rectangle. If the rectangle extends beyond the image boundaries,

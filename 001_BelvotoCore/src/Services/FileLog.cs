@@ -102,6 +102,10 @@ public sealed class FileLog : IAppLog
                      .OrderByDescending(f => f.LastWriteTimeUtc).ThenByDescending(f => f.Name)
                      .ToList()
                      .Skip(KeepFiles))
-            stale.Delete();
+        {
+            // A file that cannot go (read-only or open elsewhere) stays, and the line is still written.
+            try { stale.Delete(); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
     }
 }

@@ -102,7 +102,9 @@ public sealed partial class ModelStore(ModelManifest manifest, string root, Http
 
         // The entry is removed once the download ends, however it ends; callers get the task back
         // with its outcome unchanged.
-        var task = _downloads.GetOrAdd(key, _ => Task.Run(() => InstallLoggedAsync(pair, progress, cancellationToken), CancellationToken.None));
+        // GetOrAdd alone may run its factory twice under a race; the lock makes it start one download.
+        Task task;
+        lock (_downloads) task = _downloads.GetOrAdd(key, _ => Task.Run(() => InstallLoggedAsync(pair, progress, cancellationToken), CancellationToken.None));
         // Removes only this exact key and task pair, so a continuation that runs late cannot evict
         // a newer download started under the same key.
         _ = task.ContinueWith(_ => _downloads.TryRemove(new KeyValuePair<string, Task>(key, task)),

@@ -80,9 +80,9 @@ public sealed class UpdateService
                 ? new UpdateCheckResult.Available(release)
                 : new UpdateCheckResult.UpToDate();
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {
-            // This is the one network failure allowed to say "could not reach": the
+            // The caller's own cancellation propagates. This is the one network failure allowed to say "could not reach": the
             // program should not stop because the publisher's site is down.
             log.Warn("update", "checking for updates failed: " + ex.GetType().Name);
             return new UpdateCheckResult.Failed(
