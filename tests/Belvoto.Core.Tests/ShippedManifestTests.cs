@@ -14,7 +14,7 @@ public class ShippedManifestTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Belvoto.sln"))) root = root.Parent!;
-        var manifest = ModelManifest.Load(Path.Combine(root.FullName, "002_Belvoto", "translation", "manifest.json"));
+        var manifest = ModelManifest.Load(Path.Combine(root.FullName, "Belvoto", "translation", "manifest.json"));
 
         var files = manifest.Pairs.SelectMany(p => p.Files).ToList();
         Assert.NotEmpty(files);
