@@ -298,7 +298,7 @@ internal sealed class AppContainer : IDisposable
     // version to pretend to be, so a debug copy can be aimed at a local feed.
     private static UpdateService MakeUpdateService(HttpClient http, IAppLog log)
     {
-        var debugVersion = typeof(AppContainer).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+        var currentVersion = typeof(AppContainer).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
         var url = BuiltIn("BelvotoUpdateFeedUrl");
         var key = BuiltIn("BelvotoUpdatePublicKey");
         // The environment is consulted only when neither value is built in, so a release build
@@ -308,14 +308,14 @@ internal sealed class AppContainer : IDisposable
             url = Environment.GetEnvironmentVariable("BELVOTO_UPDATE_FEED");
             key = Environment.GetEnvironmentVariable("BELVOTO_UPDATE_KEY");
             if (Environment.GetEnvironmentVariable("BELVOTO_UPDATE_VERSION") is { Length: > 0 } pretend)
-                debugVersion = pretend;
+                currentVersion = pretend;
         }
         // A bare base64 key is wrapped in PEM armour. A value that already contains "BEGIN" is
         // passed through unchanged.
         var pem = string.IsNullOrEmpty(key) ? null
             : key.Contains("BEGIN", StringComparison.Ordinal) ? key : $"-----BEGIN PUBLIC KEY-----\n{key}\n-----END PUBLIC KEY-----";
-        var service = new UpdateService(http, log, url, pem, debugVersion);
-        log.Info("update", service.IsConfigured ? $"updates on: {url} (this is {debugVersion})" : "updates off: no feed built in");
+        var service = new UpdateService(http, log, url, pem, currentVersion);
+        log.Info("update", service.IsConfigured ? $"updates on: {url} (this is {currentVersion})" : "updates off: no feed built in");
         return service;
     }
     private void ShowUpdateWindow()
