@@ -78,7 +78,7 @@ public partial class App : Application
         _instance = SingleInstance.TryAcquire();
         if (_instance is null)
         {
-            var handed = SingleInstance.SignalFirstInstance(_log, "show-settings");
+            var handed = SingleInstance.SignalFirstInstance(_log, SingleInstance.ShowSettingsMessage);
             _log.Info("app", "already running; asked it to open Settings (" + (handed ? "done" : "no answer") + "); exiting");
             Shutdown(0);
             return;
@@ -128,7 +128,7 @@ public partial class App : Application
         if (instance is null)
         {
             log.Info("setup", "asked to quit the running Belvoto (setup)");
-            SingleInstance.SignalFirstInstance(log, "quit");
+            SingleInstance.SignalFirstInstance(log, SingleInstance.QuitMessage);
             var deadline = Environment.TickCount64 + 15_000;
             while (instance is null && Environment.TickCount64 < deadline)
             {

@@ -27,7 +27,7 @@ internal sealed class SingleInstance : IDisposable {
         $"{Environment.UserName}.{Process.GetCurrentProcess().SessionId}";
     private static string MutexName => "Belvoto.Running." + Suffix;
     private static string PipeName => "Belvoto.Instance." + Suffix;
-    private const string ShowSettingsMessage = "show-settings";
+    public const string ShowSettingsMessage = "show-settings";
     /// <summary>
     /// Written to the pipe to ask the running copy to quit.
     /// </summary>
