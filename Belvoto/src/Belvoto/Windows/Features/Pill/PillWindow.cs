@@ -80,9 +80,9 @@ internal sealed class PillWindow : Window
             // focus away from whatever the user was typing in.
             HWND hwnd = (HWND)new System.Windows.Interop.WindowInteropHelper(this).Handle;
             nint ex = PInvoke.GetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE);
-            // 0x80 and 0x08000000 are OR-ed into the existing style, so WPF's own extended styles
-            // are kept.
-            ex |= (0x80 /*WS_EX_TOOLWINDOW*/ | 0x08000000 /*WS_EX_NOACTIVATE*/);
+            // WS_EX_TOOLWINDOW and WS_EX_NOACTIVATE are OR-ed into the existing style, so WPF's own
+            // extended styles are kept.
+            ex |= ((nint)WINDOW_EX_STYLE.WS_EX_TOOLWINDOW | 0x08000000 /*WS_EX_NOACTIVATE*/);
             PInvoke.SetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE, ex);
         };
         // Placing waits until layout has run at the new DPI; placing at once would use the old
@@ -155,7 +155,7 @@ internal sealed class PillWindow : Window
         HWND hwnd = (HWND)new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
         // The tool-window and no-activate bits are set again here, so the click-through toggle can
         // never drop them.
-        nint ex = PInvoke.GetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE) | 0x80 | 0x08000000;
+        nint ex = PInvoke.GetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE) | (nint)WINDOW_EX_STYLE.WS_EX_TOOLWINDOW | 0x08000000;
         // unchecked keeps the complemented mask legal as a nint; only the transparent bit is
         // cleared.
         ex = clickThrough ? ex | 0x00000020 /*WS_EX_TRANSPARENT*/ : unchecked(ex & ~0x00000020);
@@ -185,7 +185,7 @@ internal sealed class PillWindow : Window
         int y = under.WorkArea.Y + (int)Math.Round((TopMargin - 10) * under.Scale);
         // SWP takes device pixels, not WPF's device-independent units — passing Left/Top here would
         // shrink the offsets by the monitor's DPI scale.
-        if (!PInvoke.SetWindowPos(hwnd, new HWND(-1) /*HWND_TOPMOST*/, x, y, 0, 0,
+        if (!PInvoke.SetWindowPos(hwnd, PInvoke.HWND_TOPMOST, x, y, 0, 0,
             SET_WINDOW_POS_FLAGS.SWP_NOACTIVATE | SET_WINDOW_POS_FLAGS.SWP_NOSIZE | SET_WINDOW_POS_FLAGS.SWP_SHOWWINDOW))
             _log.Warn("pill", $"SetWindowPos failed: {Marshal.GetLastWin32Error()}");
     }
