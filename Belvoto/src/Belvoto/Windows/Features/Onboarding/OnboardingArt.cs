@@ -151,16 +151,16 @@ internal static class OnboardingArt
     {
         var (well, canvas) = Hero(222, Brush(0xF6F4EF));
 
-        var ground = Rgb(0x1B1F27);
+        var ink = Rgb(0x1B1F27);
         var copy = new StackPanel { Width = 520 };
         copy.Children.Add(Text("STADTNACHRICHTEN", 11, Rgb(0x8A7F6A), FontWeights.SemiBold));
-        copy.Children.Add(Text("Neue Buslinie zum Bahnhof", 21, ground, FontWeights.Bold, Serif)
+        copy.Children.Add(Text("Neue Buslinie zum Bahnhof", 21, ink, FontWeights.Bold, Serif)
             .Also(t => t.Margin = new Thickness(0, 10, 0, 0)));
 
         var paragraph = new Grid { Height = 66, Margin = new Thickness(0, 10, 0, 0) };
         // The German line starts invisible, so until the loop drives the opacities only the
         // English line shows.
-        var lineA = Text(GermanNews, 15, ground, family: Serif)
+        var lineA = Text(GermanNews, 15, ink, family: Serif)
             .Also(t => { t.LineHeight = 21.75; t.Opacity = 0; });
         var lineB = new Border
         {
@@ -168,7 +168,7 @@ internal static class OnboardingArt
             Padding = new Thickness(8, 6, 8, 6),
             CornerRadius = new CornerRadius(6),
             Background = Brush(0xF6F4EF),
-            Child = Text(EnglishNews, 15, ground, family: Serif)
+            Child = Text(EnglishNews, 15, ink, family: Serif)
                 .Also(t => t.LineHeight = 21.75),
             RenderTransform = new TranslateTransform()
         };
@@ -320,7 +320,7 @@ internal static class OnboardingArt
 
     /// <summary>A menu card ringed by a dashed outline that swells and fades, so
     /// anyone who has browsed a translated page recognises what they are looking at.</summary>
-    public static FrameworkElement SampleMenu(Loop corners)
+    public static FrameworkElement SampleMenu(Loop pulseLoop)
     {
         var grid = new Grid { Height = 262, Margin = new Thickness(0, 16, 0, 0) };
 
@@ -377,7 +377,7 @@ internal static class OnboardingArt
         AutomationProperties.SetAutomationId(card, "TryItMenu");
         grid.Children.Add(card);
 
-        corners
+        pulseLoop
             .Opacity(pulse, Loop.Ease, (0, 0.35), (50, 1), (100, 0.35))
             .Scale(pulse, Loop.Ease, (0, 1), (50, 1.015), (100, 1));
         return grid;
@@ -459,7 +459,7 @@ internal static class OnboardingArt
             Height = 28,
             RenderTransform = new TranslateTransform()
         };
-        var ring1 = new Border
+        var pulseRing = new Border
         {
             CornerRadius = new CornerRadius(6),
             BorderBrush = Theme.Brush(Theme.BlueLight),
@@ -468,7 +468,7 @@ internal static class OnboardingArt
             RenderTransformOrigin = new Point(0.5, 0.5)
         };
         logo.Children.Add(new Border { CornerRadius = new CornerRadius(6), Background = Theme.Brush(Theme.Blue, 0.25) });
-        logo.Children.Add(ring1);
+        logo.Children.Add(pulseRing);
         logo.Children.Add(Logo(16, Colors.White, Theme.BlueLight));
         AutomationProperties.SetName(logo, "Belvoto tray icon");
         for (var i = 0; i < 3; i++)
@@ -489,8 +489,8 @@ internal static class OnboardingArt
         // Slot centre (481, 99) to backing centre (457, 150).
         const double dx = 457 - 481, dy = 150 - 99;
         // The ring grows from 0.8× to 2× while fading out, so each cycle reads as one pulse.
-        ring.Scale(ring1, new QuadraticEase { EasingMode = EasingMode.EaseOut }, (0, 0.8), (100, 2))
-            .Opacity(ring1, new QuadraticEase { EasingMode = EasingMode.EaseOut }, (0, 0.9), (100, 0));
+        ring.Scale(pulseRing, new QuadraticEase { EasingMode = EasingMode.EaseOut }, (0, 0.8), (100, 2))
+            .Opacity(pulseRing, new QuadraticEase { EasingMode = EasingMode.EaseOut }, (0, 0.9), (100, 0));
         // The logo rests in the overflow until 30 %, travels to the taskbar by 55 %, holds there
         // until 85 %, and then returns.
         lift.X(logo, Loop.Ease, (0, 0), (30, 0), (55, dx), (85, dx), (100, 0))

@@ -493,9 +493,9 @@ internal sealed class OnboardingWindow : Window
             fill.Width = track.ActualWidth * (_vm.DownloadProgress ?? 0);
             download.Visibility = _vm.CanDownload ? Visibility.Visible : Visibility.Collapsed;
             // Without animation, the fixed arrow stands in for the drops.
-            var showWaves = loading && Translation.Controls.Animate;
-            drops.Visibility = showWaves ? Visibility.Visible : Visibility.Collapsed;
-            arrow.Visibility = showWaves ? Visibility.Collapsed : Visibility.Visible;
+            var showDrops = loading && Translation.Controls.Animate;
+            drops.Visibility = showDrops ? Visibility.Visible : Visibility.Collapsed;
+            arrow.Visibility = showDrops ? Visibility.Collapsed : Visibility.Visible;
             // The arrow turns mint on Ready so the icon agrees with the status.
             arrow.Stroke = (_vm.DownloadState == OnboardingViewModel.DownloadPhase.Ready ? OnboardingArt.Mint : Theme.BlueLight).Brush();
         });
