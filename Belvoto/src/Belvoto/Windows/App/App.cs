@@ -207,7 +207,7 @@ public partial class App : Application
         {
             log.Error("crash", $"unhandled error (terminating: {args.IsTerminating})", args.ExceptionObject as Exception);
             // A thrown non-Exception object is only logged. When the process is ending, SaveFatal
-            // writes the crash file instead of reporting, presumably to be sent on a later launch.
+            // writes the crash file instead of reporting, to be sent on a later launch.
             if (args.ExceptionObject is not Exception ex) return;
             if (args.IsTerminating) errors.SaveFatal(ex, "Crash: an unhandled error ended Belvoto");
             else errors.Report(ex, "Unhandled error");

@@ -93,7 +93,7 @@ internal sealed class SingleInstance : IDisposable {
         } catch (Exception ex) when (ex is IOException or TimeoutException
                                       or UnauthorizedAccessException) {
             // The owner vanished between the mutex check and now (it quit, or
-            // the pipe reporting something else). Treat as released.
+            // the pipe reported something else). Treat as released.
             log.Warn("instance", $"Could not reach the running Belvoto: {ex.GetType().Name}: " +
                      ex.Message);
             return false;

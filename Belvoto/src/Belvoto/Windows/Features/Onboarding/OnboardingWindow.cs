@@ -604,7 +604,7 @@ internal sealed class OnboardingWindow : Window
         return page;
     }
 
-    // MARK: - Done : the live shortcut deal + launch at login
+    // MARK: - Done : the live shortcut list + launch at login
 
     private FrameworkElement DonePage()
     {
