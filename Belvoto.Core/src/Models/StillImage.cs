@@ -122,7 +122,7 @@ public sealed class StillImage {
         // instead of 16, and keeping floats avoids rounding twice.
         for (int y = 0; y < Height; y++)
             for (int dx = 0; dx < width; dx++) {
-                float r = 0, g = 0, b = 0;
+                float b = 0, g = 0, r = 0;
                 for (int k = 0; k < 4; k++) {
                     // Taps past the left or right edge are clamped to the border column, so edge
                     // pixels repeat instead of being read from outside the row.
@@ -130,36 +130,36 @@ public sealed class StillImage {
                     float w = hW[dx * 4 + k];
 
                     int pixOffset = (y * Width + sx) * BytesPerPixel;
-                    r += w * Pixels[pixOffset + 0];
+                    b += w * Pixels[pixOffset + 0];
                     g += w * Pixels[pixOffset + 1];
-                    b += w * Pixels[pixOffset + 2];
+                    r += w * Pixels[pixOffset + 2];
                 }
                 int tmpOff = (y * width + dx) * 3;
-                temp[tmpOff + 0] = r;
+                temp[tmpOff + 0] = b;
                 temp[tmpOff + 1] = g;
-                temp[tmpOff + 2] = b;
+                temp[tmpOff + 2] = r;
             }
 
         // Vertical pass + quantize to byte
         var output = new byte[width * height * BytesPerPixel];
         for (int dy = 0; dy < height; dy++)
             for (int dx = 0; dx < width; dx++) {
-                float r = 0, g = 0, b = 0;
+                float b = 0, g = 0, r = 0;
                 for (int k = 0; k < 4; k++) {
                     // Taps past the top or bottom edge are clamped to the border row of the
                     // intermediate buffer.
                     int sy = Math.Clamp(vIdx[dy] + k, 0, Height - 1);
                     float w = vW[dy * 4 + k];
                     int tmpOff = (sy * width + dx) * 3;
-                    r += w * temp[tmpOff + 0];
+                    b += w * temp[tmpOff + 0];
                     g += w * temp[tmpOff + 1];
-                    b += w * temp[tmpOff + 2];
+                    r += w * temp[tmpOff + 2];
                 }
 
                 int outOff = (dy * width + dx) * BytesPerPixel;
-                output[outOff + 0] = ToByte(r);
+                output[outOff + 0] = ToByte(b);
                 output[outOff + 1] = ToByte(g);
-                output[outOff + 2] = ToByte(b);
+                output[outOff + 2] = ToByte(r);
                 // Alpha is always written as opaque, and the source alpha byte is never read.
                 output[outOff + 3] = 255;
             }
@@ -177,7 +177,7 @@ public sealed class StillImage {
         static double Cubic(double x) {
             x = Math.Abs(x);
             if (x <= 1) return (1.5 * x * x * x) - (2.5 * x * x) + 1;
-            if (x < 2) return (-0.5 * x * x * x) - (-2.5 * x * x) + (-4 * x) - (-2);
+            if (x < 2) return (-0.5 * x * x * x) + (2.5 * x * x) - (4 * x) + 2;
             return 0;
         }
 
@@ -215,7 +215,7 @@ public sealed class StillImage {
         return (idx, w);
     }
 
-    /// <summary> Downscales this image to the specified dimensions using box-ray sampling with uniform weighting. </summary>
+    /// <summary> Downscales this image to the specified dimensions using box sampling with uniform weighting. </summary>
     /// <param name="width"> Target width in pixels. </param>
     /// <param name="height"> Target height in pixels. </param>
     /// <returns> A new <see cref="StillImage"/> at the specified dimensions. </returns>
