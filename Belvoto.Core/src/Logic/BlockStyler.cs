@@ -110,10 +110,10 @@ public static class BlockStyler
             .Min();
         // Never shrinks the rect: if a neighbour already starts inside it, the original height is
         // kept.
-        var lower = Math.Max(ceiling - rect.Y, rect.Height);
-        var height = Math.Min(needed, lower);
+        var maxHeight = Math.Max(ceiling - rect.Y, rect.Height);
+        var height = Math.Min(needed, maxHeight);
         // Truncated only when even the grown height cannot hold the text at the minimum size.
-        return new Fit(rect with { Height = height }, fontSize, needed > lower);
+        return new Fit(rect with { Height = height }, fontSize, needed > maxHeight);
     }
 
     private static DipRect? WidenedSingleLine(string text, DipRect rect, double fontSize,

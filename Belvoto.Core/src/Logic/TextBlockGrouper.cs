@@ -192,7 +192,7 @@ public static class TextBlockGrouper
                 var existing = result[index];
                 result[index] = new TextLine(existing.Text + " " + line.Text,
                     existing.Box.Union(line.Box), Math.Min(existing.Confidence, line.Confidence),
-                    existing.Ink is { } a && line.Ink is { } z ? a.Union(z) : null);
+                    existing.Ink is { } existingInk && line.Ink is { } lineInk ? existingInk.Union(lineInk) : null);
                 continue;
             }
             result.Add(line);
@@ -305,30 +305,30 @@ public static class TextBlockGrouper
             return line.Length > 1 && char.IsWhiteSpace(line[1]);
 
         // Only the first five characters are examined; that covers three digits, ')' and a space.
-        var digits = line.Length > 5 ? line[..5] : line;
+        var prefix = line.Length > 5 ? line[..5] : line;
         var digitCount = 0;
         var i = 0;
         // char.IsNumber also accepts digits from other scripts and numeric symbols, not just 0-9.
-        while (i < digits.Length && char.IsNumber(digits[i]))
+        while (i < prefix.Length && char.IsNumber(prefix[i]))
         {
             digitCount++;
             i++;
         }
 
         // Letter-prefixed enumeration (e.g. "a)") also counts as a list entry.
-        if (digitCount == 0 && i < digits.Length && char.IsLetter(digits[i]))
+        if (digitCount == 0 && i < prefix.Length && char.IsLetter(prefix[i]))
         {
             digitCount = 1;
             i++;
             // Only one letter may come before ')'; "ab)" is rejected here.
-            if (i >= digits.Length || digits[i] != ')')
+            if (i >= prefix.Length || prefix[i] != ')')
                 return false;
         }
 
-        if (digitCount == 0 || digitCount > 3 || i >= digits.Length || digits[i] != ')')
+        if (digitCount == 0 || digitCount > 3 || i >= prefix.Length || prefix[i] != ')')
             return false;
 
-        var after = i + 1 < digits.Length ? digits[i + 1] : (char?)null;
+        var after = i + 1 < prefix.Length ? prefix[i + 1] : (char?)null;
         // Text ending right at ')' with nothing after it is not a list entry.
         return after is not null && char.IsWhiteSpace((char)after);
     }

@@ -61,7 +61,7 @@ public static class TranslationPlanner
     {
         // Keyed by the bare code, so "fr" and "fr-FR" add up to one language; the first spelling
         // seen is the one returned.
-        var text = new Dictionary<string, (string Language, int Length)>();
+        var lengths = new Dictionary<string, (string Language, int Length)>();
         var own = 0;  // text already in the target language
         for (var i = 0; i < texts.Count; i++)
         {
@@ -75,15 +75,15 @@ public static class TranslationPlanner
             else
             {
                 var code = Code(guess.Language);
-                var (language, length) = text.GetValueOrDefault(code, (guess.Language, 0));
-                text[code] = (language, length + Length(original));
+                var (language, length) = lengths.GetValueOrDefault(code, (guess.Language, 0));
+                lengths[code] = (language, length + Length(original));
             }
         }
 
         // Only skipped, unguessed or short lines, or only text in the target: no foreign language
         // to name.
-        if (text.Count == 0) return null;
-        var foreign = text.Values.MaxBy(c => c.Length);
+        if (lengths.Count == 0) return null;
+        var foreign = lengths.Values.MaxBy(c => c.Length);
         // Has to be strictly more: 40 elements of German against 40 already in the target gives
         // null, so a window that is half translated is not read as foreign.
         return foreign.Length > own ? foreign.Language : null;

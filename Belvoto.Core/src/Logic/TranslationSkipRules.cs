@@ -18,31 +18,31 @@ public static class TranslationSkipRules
     {
         // Trimmed first, so surrounding whitespace never decides the answer; a blank or empty line
         // is skipped.
-        var word = text.Trim();
-        if (word.Length == 0)
+        var trimmed = text.Trim();
+        if (trimmed.Length == 0)
         {
             return true;
         }
 
-        if (IsSingleSymbol(word))
+        if (IsSingleSymbol(trimmed))
         {
             return true;
         }
 
         // Numbers are tested before the space check because grouped numbers such as "1 000"
         // contain spaces.
-        if (IsNumeric(word))
+        if (IsNumeric(trimmed))
         {
             return true;
         }
 
         // Anything with a space in it reads as prose, and prose gets translated.
-        if (word.Any(char.IsWhiteSpace))
+        if (trimmed.Any(char.IsWhiteSpace))
         {
             return false;
         }
 
-        return IsEmail(word) || IsUrl(word);
+        return IsEmail(trimmed) || IsUrl(trimmed);
     }
 
     /// <summary>One character, or one emoji that was built out of several.</summary>
