@@ -1,6 +1,6 @@
 namespace Belvoto.Core.Services;
 
-/// Raised by an <see cref="IOcrEngine"/> when its backing runtime itself fails, as
+/// Raised by an <see cref="IOcrService"/> when its backing runtime itself fails, as
 /// opposed to reporting that it found no text.
 public sealed class OcrException : Exception
 {
