@@ -135,7 +135,7 @@ public sealed class ErrorReporter
                 // left to fail on every start.
                 File.Delete(_pendingFile);
             }
-            catch (Exception until) when (until is IOException or UnauthorizedAccessException) { }
+            catch (Exception deleteError) when (deleteError is IOException or UnauthorizedAccessException) { }
         }
     }
 }

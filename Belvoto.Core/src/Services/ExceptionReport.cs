@@ -22,7 +22,7 @@ public static class ExceptionReport
     {
         var list = new List<object?>();
         // The outermost exception is the one not chained, and so the only one carrying "handled".
-        Exception(exception, 0, false, handled, source, list);
+        AddException(exception, 0, false, handled, source, list);
         return new()
         {
             ["$exception_list"] = list,
@@ -80,7 +80,7 @@ public static class ExceptionReport
         frames.Reverse();
         return frames;
     }
-    private static void Exception(Exception exception, int depth, bool chained, bool handled, string source, List<object?> list)
+    private static void AddException(Exception exception, int depth, bool chained, bool handled, string source, List<object?> list)
     {
         // The depth limit allows five levels, 0 to 4; the count limit covers every exception in
         // the list, siblings included.
@@ -116,12 +116,12 @@ public static class ExceptionReport
             // exceptions follow it in order.
             foreach (var inner in aggregate.InnerExceptions)
             {
-                Exception(inner, depth + 1, true, handled, source, list);
+                AddException(inner, depth + 1, true, handled, source, list);
             }
         }
         else if (exception.InnerException is { } inner)
         {
-            Exception(inner, depth + 1, true, handled, source, list);
+            AddException(inner, depth + 1, true, handled, source, list);
         }
     }
 }

@@ -52,11 +52,11 @@ public sealed class LinguaLanguageDetector : ILanguageDetector
 
         // Holds a confidence for every candidate language; it can be empty, which the next line
         // handles.
-        var both = _detector.ComputeLanguageConfidenceValues(text);
-        if (both.Count == 0) return null;
+        var confidences = _detector.ComputeLanguageConfidenceValues(text);
+        if (confidences.Count == 0) return null;
 
         // MaxBy picks the first of equal maxima, so ties resolve by dictionary order.
-        var top = both.MaxBy(kv => kv.Value);
+        var top = confidences.MaxBy(kv => kv.Value);
 
         // Treat zero confidence as "no guess" rather than a language.
         if (top.Value <= 0) return null;

@@ -68,10 +68,10 @@ public sealed class ModelLanguagePacks : ILanguagePackService
             // Copied per leg so the closure keeps this leg's start offset and does not see later
             // updates to done.
             var before = done;
-            var leg = progress is null
+            var legProgress = progress is null
                 ? null
                 : new LegProgress(f => progress.Report((before + f * pair.Bytes) / total));
-            await store.DownloadAsync(pair.Source, pair.Target, leg, cancellationToken);
+            await store.DownloadAsync(pair.Source, pair.Target, legProgress, cancellationToken);
             done += pair.Bytes;
         }
 
