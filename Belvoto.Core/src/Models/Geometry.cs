@@ -2,14 +2,14 @@ namespace Belvoto.Core.Models;
 
 /// <summary>
 /// A point in device-independent pixels. This type lives in Core rather than
-/// reusing <c>Avalonia.Point</c> so that the Core project does not carry an
-/// Avalonia dependency; platform and UI layers convert at their boundary.
+/// reusing <c>System.Windows.Point</c> so that the Core project does not carry a
+/// WPF dependency; platform and UI layers convert at their boundary.
 /// </summary>
 public readonly record struct DipPoint(double X, double Y);
 
 /// <summary>
 /// An axis-aligned rectangle in device-independent pixels, origin top-left.
-/// See <see cref="DipPoint"/> for why this duplicates the Avalonia equivalent.
+/// See <see cref="DipPoint"/> for why this duplicates the WPF equivalent.
 /// </summary>
 public readonly record struct DipRect(double X, double Y, double Width, double Height)
 {

@@ -24,7 +24,7 @@ public sealed record MonitorInfo(string Device, PixelRect Bounds, PixelRect Work
 /// <summary>
 /// A top-level application window that can be picked for window selection.
 /// Deliberately handle-based rather than referencing any UI toolkit's window
-/// type, so the Core project stays free of Avalonia.
+/// type, so the Core project stays free of WPF.
 /// </summary>
 /// <param name="Handle">The native window handle.</param>
 /// <param name="Bounds">Its on-screen rectangle in physical pixels.</param>
