@@ -28,7 +28,7 @@ public sealed record MonitorInfo(string Device, PixelRect Bounds, PixelRect Work
 /// </summary>
 /// <param name="Handle">The native window handle.</param>
 /// <param name="Bounds">Its on-screen rectangle in physical pixels.</param>
-/// <param name="IsForegroundApp">True for the application's own window, which may be magnetized against more aggressively.</param>
+/// <param name="IsForegroundApp">True for a window of the foreground application; a front-window run takes the largest of these.</param>
 /// <param name="ClassName">The native window class name, used to exclude the overlay's own windows and the tray icon window.</param>
 public sealed record WindowInfo(nint Handle, PixelRect Bounds, bool IsForegroundApp, string ClassName = "");
 

@@ -27,7 +27,7 @@ public sealed class StillImage {
     public int Height { get; }
 
     /// <summary> Stride of the image (number of bytes on one image row).<br/>
-    /// Note: this don't multiply this with <see cref="Pixels"/> row number. </summary>
+    /// Note: this is one row's length; a row starts in <see cref="Pixels"/> at its number times this. </summary>
     public int Stride => Width * BytesPerPixel;
 
     /// <summary> Raw pixel data. </summary>
