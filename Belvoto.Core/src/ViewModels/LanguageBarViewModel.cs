@@ -10,8 +10,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Belvoto.Core.ViewModels;
 
 /// <summary>
-/// The small chip under a translation that lets the reader switch language (PRD §6.7 / use
-/// case 3.4). Owns the click-to-switch rule and the inline-download behaviour; holds no GDI+ —
+/// The small chip under a translation that lets the reader switch language. Owns the
+/// click-to-switch rule and the inline-download behaviour; holds no GDI+ —
 /// measuring and painting live in the app.
 /// </summary>
 public sealed partial class LanguageBarViewModel : ObservableObject
@@ -88,7 +88,7 @@ public sealed partial class LanguageBarViewModel : ObservableObject
     /// <summary>Builds the choice list from where the text came from and what is already downloaded.</summary>
     public void LoadChoices()
     {
-        // Candidates OPUS can reach, decided by the graph — not a fixed list (PRD §6.7).
+        // Candidates the language packs can reach, decided by the graph — not a fixed list.
         List<string> reachable = _packs.SupportedLanguages().Where(l => _packs.IsOffered(Source, l)).ToList();
         // Only reachable languages are checked, so every downloaded choice is also a reachable
         // one.
@@ -99,7 +99,7 @@ public sealed partial class LanguageBarViewModel : ObservableObject
     /// <summary>
     /// Downloads the language the translation is written in and shows the screen in it. The label
     /// names text the reader owns; what they asked for is the other language, and it is the one
-    /// they are waiting on (PRD §6.7). A no-op while the chip is busy.
+    /// they are waiting on. A no-op while the chip is busy.
     /// </summary>
     public Task DownloadCurrentTargetAsync(string? pairSource = null, string? pairTarget = null)
         => IsWorking ? Task.CompletedTask : DownloadAsync(pairSource ?? Source, pairTarget ?? Target);
@@ -137,15 +137,15 @@ public sealed partial class LanguageBarViewModel : ObservableObject
         }
 
         // The pack is already here: show the screen in that language at no cost, without making it
-        // the default for Auto (PRD §6.7 / use case 3.4).
+        // the default for Auto.
         Target = choice.Language;
         _onChooseTarget(choice.Language);
         return Task.CompletedTask;
     }
 
     /// <summary>
-    /// Downloads the pack, then shows the screen in the language the reader asked for (PRD §6.7:
-    /// tapping a chip does both at once, touching no setting). One attempt only — no retry and no
+    /// Downloads the pack, then shows the screen in the language the reader asked for (tapping
+    /// a chip does both at once, touching no setting). One attempt only — no retry and no
     /// timer. The progress follows the
     /// engine but is ignored once the download has ended: a report can still be in flight as it
     /// finishes, and a bar that reappears afterwards is what made the chip look stuck.
