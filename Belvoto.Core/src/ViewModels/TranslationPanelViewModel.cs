@@ -198,7 +198,7 @@ public sealed partial class TranslationPanelViewModel : ObservableObject
 		MonitorInfo monitor = Selection.Monitor;
 		// Height is capped at MaxHeight, and the panel is placed below the pill area of the
 		// monitor's work area, in monitor-local DIPs.
-		PanelLayout.Callout callout = PanelLayout.CalloutFor(380.0, Math.Min(contentHeight, 460.0), Geometry.ToLocalDips(Selection.Rect, monitor, scale), PanelLayout.BelowPill(Geometry.ToLocalDips(monitor.WorkArea, monitor, scale)), 12.0, ArrowDepth, ArrowHalfWidth, CornerRadius);
+		PanelLayout.Callout callout = PanelLayout.CalloutFor(Width, Math.Min(contentHeight, MaxHeight), Geometry.ToLocalDips(Selection.Rect, monitor, scale), PanelLayout.BelowPill(Geometry.ToLocalDips(monitor.WorkArea, monitor, scale)), 12.0, ArrowDepth, ArrowHalfWidth, CornerRadius);
 		ArrowEdge = callout.Arrow;
 		ArrowOffset = callout.ArrowOffset;
 		return callout.Frame;
