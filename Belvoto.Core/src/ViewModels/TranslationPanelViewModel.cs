@@ -179,7 +179,7 @@ public sealed partial class TranslationPanelViewModel : ObservableObject
 		ClearMessageAction();
 		// Original is set only for blocks that were translated; Id is the block's index in the
 		// input.
-		Content = ((translated.Count == 0) ? new PanelContent.Message("No text found", "Belvoto could not read any text in the selected area.") : new PanelContent.Items((IReadOnlyList<Item>)System.Linq.Enumerable.ToList<Item>(System.Linq.Enumerable.Select(translated, (TranslatedBlock b, int i) => new Item(i, b.Text, b.WasTranslated ? b.Block.Text : null)))));
+		Content = ((translated.Count == 0) ? new PanelContent.Message("No text found", "Belvoto could not read any text in the selected area.") : new PanelContent.Items(translated.Select((b, i) => new Item(i, b.Text, b.WasTranslated ? b.Block.Text : null)).ToList()));
 	}
 
 	public void ShowMessage(string title, string detail)
