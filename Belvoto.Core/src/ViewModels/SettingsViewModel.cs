@@ -30,8 +30,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     public const string TranslationPanelHelp = "Also lists every translation with its original beside the selection.";
     public const string OverlayHeading = "Overlay";
     public const string DimLabel = "Screen dimming";
-    public const double MinDim = 0.05;
-    public const double MaxDim = 0.6;
+    public const double MinDim = AppSettings.MinDimOpacity;
+    public const double MaxDim = AppSettings.MaxDimOpacity;
     public const string DismissLabel = "Close a translation with";
     public const string GeneralHeading = "General";
     public const string LaunchAtLoginLabel = "Open Belvoto when you sign in";
