@@ -620,8 +620,8 @@ public sealed partial class CaptureCoordinator(
                 log.Info("ocr", $"crop {crop.Width}x{crop.Height} at {last.Monitor.Dpi} DPI read enlarged to {width}x{height}");
                 // The enlarged copy is read and its boxes are shrunk back by the same width ratio,
                 // which is below 1 here.
-                var billed = crop.Upscale(width, height);
-                lines = (await ocr.RecognizeAsync(billed))
+                var enlarged = crop.Upscale(width, height);
+                lines = (await ocr.RecognizeAsync(enlarged))
                     .Select(l => l with { Box = new ImageBox(l.Box.X * factor, l.Box.Y * factor, l.Box.Width * factor, l.Box.Height * factor) })
                     .ToList();
             }
