@@ -586,11 +586,10 @@ public sealed partial class CaptureCoordinator(
 
         log.Info("capture", $"crop {CurrentCrop.Width}x{CurrentCrop.Height} px from the still");
 
-        var crop = CurrentCrop;
         // The run id is bumped here, so every result of an earlier run now fails its runId check
         // and is dropped; every awaiting step compares its captured id against _runId before
         // touching state.
-        CurrentRun = RecognizeAsync(crop, ++_runId);
+        CurrentRun = RecognizeAsync(CurrentCrop, ++_runId);
     }
 
     private async Task RecognizeAsync(StillImage crop, int runId)

@@ -115,10 +115,9 @@ public sealed partial class OnboardingViewModel : ObservableObject
     /// </summary>
     private void RecordStep()
     {
-        var analytics = _analytics;
         // With sending off, the furthest step is not advanced either, so turning analytics on
         // later still reports steps reached from then on.
-        if (analytics is null || !analytics.IsSending)
+        if (_analytics is null || !_analytics.IsSending)
         {
             return;
         }
@@ -133,7 +132,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
         }
 
         _store.Save(settings with { FurthestOnboardingStepRecorded = step });
-        analytics.Capture(new AnalyticsEvent.OnboardingStepShown((AnalyticsEvent.OnboardingStep)step));
+        _analytics.Capture(new AnalyticsEvent.OnboardingStepShown((AnalyticsEvent.OnboardingStep)step));
     }
 
     public string Title => CurrentPage switch
