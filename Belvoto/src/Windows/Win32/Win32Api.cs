@@ -943,9 +943,9 @@ namespace Windows.Win32 {
         [global::System.Runtime.Versioning.SupportedOSPlatform("windows5.1.2600")]
         [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         internal static unsafe global::Windows.Win32.Foundation.BOOL Shell_NotifyIcon(global::Windows.Win32.UI.Shell.NOTIFY_ICON_MESSAGE dwMessage, in global::Windows.Win32.UI.Shell.NOTIFYICONDATAW lpData) {
-            fixed (global::Windows.Win32.UI.Shell.NOTIFYICONDATAW* pData = &lpData)
+            fixed (global::Windows.Win32.UI.Shell.NOTIFYICONDATAW* lpDataLocal = &lpData)
             {
-                return Shell_NotifyIcon(dwMessage, pData);
+                return Shell_NotifyIcon(dwMessage, lpDataLocal);
             }
         }
     }
@@ -961,9 +961,9 @@ namespace Windows.Win32 {
         [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         internal static unsafe global::Windows.Win32.Foundation.HRESULT Shell_NotifyIconGetRect(in global::Windows.Win32.UI.Shell.NOTIFYICONIDENTIFIER identifier, out global::Windows.Win32.Foundation.RECT iconLocation) {
             fixed (global::Windows.Win32.Foundation.RECT* iconLocationLocal = &iconLocation)
-            fixed (global::Windows.Win32.UI.Shell.NOTIFYICONIDENTIFIER* pidentifier = &identifier)
+            fixed (global::Windows.Win32.UI.Shell.NOTIFYICONIDENTIFIER* identifierLocal = &identifier)
             {
-                return Shell_NotifyIconGetRect(pidentifier, iconLocationLocal);
+                return Shell_NotifyIconGetRect(identifierLocal, iconLocationLocal);
             }
         }
     }
