@@ -67,7 +67,7 @@ namespace Windows.Win32.System.StationsAndDesktops
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.371+aa9216f052.RR")]
     internal enum USER_OBJECT_INFORMATION_INDEX : int
     {
-        /// <summary>The level of user interface interaction allowed for the object. The <c>pvInfo</c> parameter must be a pointer to a <c>DWORD</c>. Use the <c>USER_OBJECT_FLAGS</c> enumeration values to set or retrieve this value.</summary>
+        /// <summary>The handle flags. The <c>pvInfo</c> parameter must point to a <c>USEROBJECTFLAGS</c> structure.</summary>
         UOI_FLAGS = 1,
 
         /// <summary>The size of the desktop heap.</summary>
