@@ -33,14 +33,14 @@ internal sealed class TranslationPanelView : Grid
     private readonly Func<double> _scale;
     private readonly Path _shape;
     /// <summary>
-    /// The body is always measured at Width_, so text wraps at this width before the view model
+    /// The body is always measured at BodyWidth, so text wraps at this width before the view model
     /// sizes the frame.
     /// </summary>
-    private readonly DockPanel _body = new() { Width = Width_, LastChildFill = true };
+    private readonly DockPanel _body = new() { Width = BodyWidth, LastChildFill = true };
     private readonly TextBlock _title = new() { FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Theme.Brush(Theme.Text), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
     private readonly ContentControl _content = new() { Focusable = false };
 
-    private const double Width_ = 380;
+    private const double BodyWidth = 380;
 
     public TranslationPanelView(TranslationPanelViewModel vm, Func<double> scale)
     {
@@ -154,7 +154,7 @@ internal sealed class TranslationPanelView : Grid
         // would reflect the old frame rather than the content.
         _body.Height = double.NaN;
         _body.Margin = new Thickness(0);
-        _body.Measure(new Size(Width_, double.PositiveInfinity));
+        _body.Measure(new Size(BodyWidth, double.PositiveInfinity));
 
         var scale = _scale();
         // The view model turns the content height and the display scale into the final frame,
