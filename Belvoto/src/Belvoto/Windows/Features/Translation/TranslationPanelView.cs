@@ -40,7 +40,7 @@ internal sealed class TranslationPanelView : Grid
     private readonly TextBlock _title = new() { FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Theme.Brush(Theme.Text), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
     private readonly ContentControl _content = new() { Focusable = false };
 
-    private const double BodyWidth = 380;
+    private const double BodyWidth = TranslationPanelViewModel.Width;
 
     public TranslationPanelView(TranslationPanelViewModel vm, Func<double> scale)
     {
@@ -165,7 +165,7 @@ internal sealed class TranslationPanelView : Grid
         Width = frame.Width;
         Height = frame.Height;
 
-        const double arrow = 8;
+        const double arrow = TranslationPanelViewModel.ArrowDepth;
         var edge = _vm.ArrowEdge;
         // Reserve an 8-unit strip on the side the arrow points from, so the content never sits
         // under the arrow.
@@ -188,8 +188,8 @@ internal sealed class TranslationPanelView : Grid
     {
         var width = frame.Width;
         var height = frame.Height;
-        const double arrow = 8;
-        const double half = 9;
+        const double arrow = TranslationPanelViewModel.ArrowDepth;
+        const double half = TranslationPanelViewModel.ArrowHalfWidth;
 
         var bodyRect = edge switch
         {
@@ -203,7 +203,7 @@ internal sealed class TranslationPanelView : Grid
         // whole line inside the frame.
         bodyRect.Inflate(-0.5, -0.5); // Match the 1pt stroke inset.
 
-        var body = new RectangleGeometry(bodyRect, 10, 10);
+        var body = new RectangleGeometry(bodyRect, TranslationPanelViewModel.CornerRadius, TranslationPanelViewModel.CornerRadius);
         if (edge is null)
         {
             return body;
