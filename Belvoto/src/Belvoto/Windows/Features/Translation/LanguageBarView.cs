@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Belvoto.Core.Logic;
 using Belvoto.Core.ViewModels;
 using Belvoto.Windows.Shared;
-using TranslationLanguageChoice = Belvoto.Core.Logic.LanguageChoice;
 
 namespace Belvoto.Windows.Features.Translation;
 
@@ -134,7 +133,7 @@ internal sealed class LanguageBarView : Border
             return;
         menu.IsOpen = true;
 
-        void AddSection(string title, System.Collections.Generic.IReadOnlyList<TranslationLanguageChoice> choices, bool download)
+        void AddSection(string title, System.Collections.Generic.IReadOnlyList<LanguageChoice> choices, bool download)
         {
             if (choices.Count == 0)
                 return;
