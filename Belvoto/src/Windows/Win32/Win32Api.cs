@@ -1158,7 +1158,7 @@ namespace Windows.Win32 {
     internal static unsafe partial class PInvoke {
         [global::System.Runtime.Versioning.SupportedOSPlatform("windows5.0")]
         internal static unsafe uint GetWindowThreadProcessId(global::Windows.Win32.Foundation.HWND hWnd) {
-            return GetWindowThreadProcessId(hWnd, (uint*)(nuint)0);
+            return GetWindowThreadProcessId(hWnd, lpdwProcessId: null);
         }
     }
 }
