@@ -11,7 +11,7 @@ namespace Belvoto.Core.ViewModels;
 
 /// <summary>
 /// The small chip under a translation that lets the reader switch language. Owns the
-/// click-to-switch rule and the inline-download behaviour; holds no GDI+ —
+/// click-to-switch rule and the inline-download behaviour; holds no WPF —
 /// measuring and painting live in the app.
 /// </summary>
 public sealed partial class LanguageBarViewModel : ObservableObject
