@@ -55,7 +55,7 @@ public static class ShortcutRules
         // can never end up sharing one combination.
         foreach (var other in Enum.GetValues<ShortcutAction>())
         {
-            // An action is compared against itself never, so saving its current combination again
+            // An action is never compared against itself, so saving its current combination again
             // is not reported as a clash.
             if (other != action && settings.ShortcutFor(other) == shortcut)
                 return $"{shortcut} is already the shortcut for {Title(other)}.";
