@@ -700,7 +700,7 @@ public sealed partial class CaptureCoordinator(
         _panel?.ShowProgress(TranslatingProgress);
         _languageBar?.SetWorking(true);
         var target = _settings.TargetLanguage;
-        var texts = blocks.Select(h => h.Text).ToList();
+        var texts = blocks.Select(b => b.Text).ToList();
         var crop = CurrentCrop;
         TranslationPlanner.Plan plan;
         string? mainSource;
