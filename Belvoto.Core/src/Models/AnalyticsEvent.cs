@@ -90,7 +90,7 @@ public abstract record AnalyticsEvent
 		return sb.ToString();
 	}
 
-	/// <summary>The kind name the analytics worker stores (snake_case, per variant).</summary>
+	/// <summary>The kind name the analytics backend stores (snake_case, per variant).</summary>
 	public string Name =>
 		this switch
 		{
