@@ -1,8 +1,8 @@
 namespace Belvoto.Core.Models;
 
 /// <summary>
-/// A read-only definition of OCR text block. On the current version, this only
-/// is guaranteed to contain one <see cref="TextLine"/>.
+/// A read-only definition of OCR text block. On the current version, this is only
+/// guaranteed to contain one <see cref="TextLine"/>.
 /// </summary>
 /// <param name="Lines"> <see cref="IReadOnlyList{T}"/> of <see cref="TextLine"/>. </param>
 /// <param name="Text"> Detected text. If there are multiple lines, the text will be joined with a whitespace. </param>
@@ -16,9 +16,8 @@ public sealed record TextBlock(IReadOnlyList<TextLine> Lines, string Text) {
 
     /// <summary> Tests whether this <see cref="TextBlock"/> equals to the other block. </summary>
     /// <remarks>
-    /// This won't compare <see cref="Box"/> or other parts of the object, except for the detected text.
-    /// These properties are considered auto-derivable, hence are not reliable. Instead, "logic text" will
-    /// be compared.
+    /// This won't compare <see cref="Box"/> or other parts of the object, except for the detected text
+    /// and its lines. These properties are considered auto-derivable, hence are not reliable.
     /// </remarks>
     /// <param name="other"> Other text block. </param>
     /// <returns> <see langword="true"/> if the text objects are judged to be equal. </returns>

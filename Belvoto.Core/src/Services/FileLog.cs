@@ -52,7 +52,7 @@ public sealed class FileLog : IAppLog
 
         if (exception is not null)
         {
-            // HResult leads the chain: the first thing anyone asks about a Store failure
+            // HResult leads the chain: the first thing anyone asks about a Windows failure
             // is the 0x8007 code, and burying it loses the search.
             line.Append(" | ").Append(exception.GetType().Name)
                 .Append(" 0x").Append(exception.HResult.ToString("X8", CultureInfo.InvariantCulture))
