@@ -210,7 +210,7 @@ internal sealed class OnboardingWindow : Window
         AutomationProperties.SetName(steps, $"Step {_vm.PageNumberText}");
         // This always draws four dots, one per page. For example, with PageNumber 3, dots 1 and 2
         // are light blue at 6 wide, dot 3 is blue at 22 wide, and dot 4 is dim white.
-        for (var n = 1; n <= 4; n++)
+        for (var n = 1; n <= OnboardingViewModel.CountedPages; n++)
             steps.Children.Add(new Border
             {
                 Width = n == _vm.PageNumber ? 22 : 6,
