@@ -125,7 +125,7 @@ internal sealed class OnboardingWindow : Window
         // This is set again only by LanguagePage. A Ready change on any other page must not pop a
         // status block from a page that has been discarded.
         _readyStatus = null;
-        Title = "Welcome to Belvoto";
+        Title = OnboardingViewModel.WindowTitle;
 
         FrameworkElement page = _vm.CurrentPage switch
         {
@@ -314,7 +314,7 @@ internal sealed class OnboardingWindow : Window
         text.Children.Add(PageTitle(_vm.Title, 30));
         text.Children.Add(PageBody(_vm.Body, 10));
         var note = OnboardingArt.Text(
-            "Belvoto shares anonymous usage statistics and crash reports, never your text or screen. Change it in Settings.",
+            OnboardingViewModel.AnalyticsNote,
             13, OnboardingArt.Muted);
         note.LineHeight = 19.5;
         note.Margin = new Thickness(0, 12, 0, 0);
@@ -337,9 +337,9 @@ internal sealed class OnboardingWindow : Window
         pair.ColumnDefinitions.Add(new ColumnDefinition());
         pair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
         pair.ColumnDefinitions.Add(new ColumnDefinition());
-        pair.Children.Add(Picker("From", "LanguageFrom",
+        pair.Children.Add(Picker(OnboardingViewModel.FromLabel, "LanguageFrom",
             () => _vm.FromOptions, () => _vm.From, v => _vm.From = v));
-        pair.Children.Add(Picker("Into", "LanguageInto",
+        pair.Children.Add(Picker(OnboardingViewModel.IntoLabel, "LanguageInto",
             () => _vm.IntoOptions, () => _vm.Into, v => _vm.Into = v)
             .Also(p => Grid.SetColumn(p, 2)));
         page.Children.Add(pair);
@@ -353,7 +353,7 @@ internal sealed class OnboardingWindow : Window
 
         var download = new Button
         {
-            Content = "Download",
+            Content = OnboardingViewModel.DownloadButtonTitle,
             Style = (Style)Styles["SecondaryButton"],
             FontSize = 14,
             MinHeight = 34,
@@ -361,7 +361,7 @@ internal sealed class OnboardingWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         AutomationProperties.SetAutomationId(download, "LanguageDownload");
-        AutomationProperties.SetName(download, "Download");
+        AutomationProperties.SetName(download, OnboardingViewModel.DownloadButtonTitle);
         // This is an async void handler. The ViewModel reports the outcome through DownloadState
         // and DownloadError, not through this await.
         download.Click += async (_, _) => await _vm.DownloadAsync();
@@ -435,7 +435,7 @@ internal sealed class OnboardingWindow : Window
         // The help line is null, and so collapsed, unless ShowsDownloadHelp is set. When it shows,
         // an error replaces the reassurance and turns amber.
         var help = Message("LanguageHelp", () =>
-            !_vm.ShowsDownloadHelp ? null : _vm.DownloadError ?? "About a minute on a normal connection. You can continue while it downloads.",
+            !_vm.ShowsDownloadHelp ? null : _vm.DownloadError ?? OnboardingViewModel.DownloadHelp,
             () => _vm.DownloadError is null ? OnboardingArt.Muted : OnboardingArt.Amber, size: 12.5);
         help.Margin = new Thickness(0, 8, 0, 0);
 
@@ -612,8 +612,8 @@ internal sealed class OnboardingWindow : Window
 
         // The staged scene is the page's ornament, so it takes the width.
         page.Children.Add(OnboardingArt.TrayScene(
-            "Belvoto lives next to the clock",
-            "Can't see it? Click ^ for hidden icons, then drag the A onto the taskbar to keep it in view.",
+            OnboardingViewModel.TrayTitle,
+            OnboardingViewModel.TrayHint,
             NewLoop(1.8),
             NewLoop(4.5)).Also(h => h.Margin = new Thickness(0, 4, 0, 0)));
 
@@ -653,13 +653,13 @@ internal sealed class OnboardingWindow : Window
         var loginRow = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
         var toggle = new CheckBox { Style = (Style)Styles["Switch"], VerticalAlignment = VerticalAlignment.Center };
         AutomationProperties.SetAutomationId(toggle, "DoneLaunchAtLogin");
-        AutomationProperties.SetName(toggle, "Open Belvoto when you sign in");
+        AutomationProperties.SetName(toggle, OnboardingViewModel.LaunchAtLoginLabel);
         // Synced by event rather than binding: the VM's effectful setter must not run twice.
         toggle.Checked += (_, _) => SetLogin(toggle);
         toggle.Unchecked += (_, _) => SetLogin(toggle);
         DockPanel.SetDock(toggle, Dock.Right);
         loginRow.Children.Add(toggle);
-        loginRow.Children.Add(OnboardingArt.Text("Open Belvoto when you sign in", 14, Theme.Text)
+        loginRow.Children.Add(OnboardingArt.Text(OnboardingViewModel.LaunchAtLoginLabel, 14, Theme.Text)
             .Also(t => t.VerticalAlignment = VerticalAlignment.Center));
         _refresh.Add(() =>
         {

@@ -263,7 +263,7 @@ internal sealed class PillWindow : Window
 
         var title = new System.Windows.Controls.TextBlock
         {
-            Text = "Recent Translations",
+            Text = PillViewModel.HistoryTitle,
             FontSize = 13,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(16, 12, 16, 8),
@@ -276,7 +276,7 @@ internal sealed class PillWindow : Window
         {
             list.Children.Add(new System.Windows.Controls.TextBlock
             {
-                Text = "Your translations appear here until Belvoto quits.",
+                Text = PillViewModel.EmptyHistoryText,
                 FontSize = 12.5,
                 Foreground = Theme.Brush(Theme.TextSecondary, 1),
                 TextWrapping = TextWrapping.Wrap,
@@ -316,7 +316,7 @@ internal sealed class PillWindow : Window
         var targetRow = new System.Windows.Controls.DockPanel { Margin = new Thickness(16, 8, 10, 10) };
         targetRow.Children.Add(new System.Windows.Controls.TextBlock
         {
-            Text = "Translate into",
+            Text = PillViewModel.TargetLabel,
             FontSize = 12.5,
             Foreground = Theme.Brush(Theme.TextSecondary, 1),
             VerticalAlignment = WinVertical.Center,

@@ -126,8 +126,8 @@ internal sealed class LanguageBarView : Border
     {
         var menu = new ContextMenu { PlacementTarget = _targetButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         AutomationProperties.SetAutomationId(menu, "LanguageMenu");
-        AddSection("Downloaded", _vm.DownloadedChoices, false);
-        AddSection("Download to use", _vm.OtherChoices, true);
+        AddSection(LanguageBarViewModel.DownloadedSectionTitle, _vm.DownloadedChoices, false);
+        AddSection(LanguageBarViewModel.OtherSectionTitle, _vm.OtherChoices, true);
         // With no choices in either list, no menu opens.
         if (menu.Items.Count == 0)
             return;

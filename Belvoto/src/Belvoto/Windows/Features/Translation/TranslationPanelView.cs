@@ -68,11 +68,11 @@ internal sealed class TranslationPanelView : Grid
             Height = 22,
             Padding = new Thickness(0),
             Focusable = true,
-            ToolTip = "Close",
+            ToolTip = TranslationPanelViewModel.CloseButtonLabel,
             Content = Icons.Close(10, Theme.TextSecondary),
         };
         AutomationProperties.SetAutomationId(close, "PanelClose");
-        AutomationProperties.SetName(close, "Close");
+        AutomationProperties.SetName(close, TranslationPanelViewModel.CloseButtonLabel);
         close.Click += (_, _) => _vm.Close();
 
         AutomationProperties.SetAutomationId(_title, "PanelTitle");
