@@ -160,9 +160,9 @@ internal static class OnboardingArt
         var paragraph = new Grid { Height = 66, Margin = new Thickness(0, 10, 0, 0) };
         // The German line starts invisible, so until the loop drives the opacities only the
         // English line shows.
-        var lineA = Text(GermanNews, 15, ink, family: Serif)
+        var germanLine = Text(GermanNews, 15, ink, family: Serif)
             .Also(t => { t.LineHeight = 21.75; t.Opacity = 0; });
-        var lineB = new Border
+        var englishLine = new Border
         {
             Margin = new Thickness(-8, -6, -8, -6),
             Padding = new Thickness(8, 6, 8, 6),
@@ -172,8 +172,8 @@ internal static class OnboardingArt
                 .Also(t => t.LineHeight = 21.75),
             RenderTransform = new TranslateTransform()
         };
-        paragraph.Children.Add(lineA);
-        paragraph.Children.Add(lineB);
+        paragraph.Children.Add(germanLine);
+        paragraph.Children.Add(englishLine);
         copy.Children.Add(paragraph);
         canvas.Children.Add(At(copy, 32, 26));
 
@@ -275,9 +275,9 @@ internal static class OnboardingArt
                 (0, 0), (16, 0), (17, 1), (88, 1), (94, 0), (100, 0))
             .Scale(selection, Loop.Ease, (0, 0), (16, 0), (34, 1), (100, 1))
             .X(glint, Loop.Ease, (0, -640.8), (36, -640.8), (50, 640.8), (100, 640.8))
-            .Opacity(lineA, null, (0, 1), (48, 1), (54, 0), (90, 0), (96, 1), (100, 1))
-            .Opacity(lineB, null, (0, 0), (50, 0), (56, 1), (88, 1), (94, 0), (100, 0))
-            .Y(lineB, Loop.Ease, (0, 3), (50, 3), (56, 0), (100, 0));
+            .Opacity(germanLine, null, (0, 1), (48, 1), (54, 0), (90, 0), (96, 1), (100, 1))
+            .Opacity(englishLine, null, (0, 0), (50, 0), (56, 1), (88, 1), (94, 0), (100, 0))
+            .Y(englishLine, Loop.Ease, (0, 3), (50, 3), (56, 0), (100, 0));
         return well;
     }
 
