@@ -103,8 +103,7 @@ internal static class OnboardingArt
         var canvas = new Canvas { Width = HeroWidth, Height = height, ClipToBounds = true };
         // ClipToBounds alone clips square. This rounded geometry matches the border's 8 px
         // corners, so animated content never pokes out of them.
-        var clip = new RectangleGeometry(new Rect(0, 0, HeroWidth, height), 8, 8);
-        canvas.Clip = clip;
+        canvas.Clip = new RectangleGeometry(new Rect(0, 0, HeroWidth, height), 8, 8);
         var well = new Border
         {
             Width = HeroWidth,
