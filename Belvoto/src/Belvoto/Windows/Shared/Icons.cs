@@ -7,7 +7,7 @@ namespace Belvoto.Windows.Shared;
 
 /// <summary>
 /// Small vector glyphs. Segoe Fluent/MDL2 Assets is the system icon sheet, but
-/// coded points are not guaranteed for every replacement glyph on all Windows
+/// code points are not guaranteed for every replacement glyph on all Windows
 /// builds, so the strokes are drawn directly.
 /// </summary>
 internal static class Icons
